@@ -1,0 +1,1 @@
+namespace CY.Veri { public class Hata : Exception { public Hata(string m) : base(m) { } } }

@@ -1,0 +1,1 @@
+namespace QuestPDF.Infrastructure; internal static class Yer { }

@@ -56,13 +56,13 @@ public static class HakedisMutabakatSayfasi
             if (string.IsNullOrEmpty(d) || d == id.ToString(Inv)) return;
             b.Parametreler.Clear(); b.Parametreler["id"] = d; b.Yenile();
         };
-        var ekstreImport = UiBuilder.Buton("Ekstre içe aktar", "hayalet", "yukle", () => Gezgin.Sayfa("veri-aktarim", new { konu = "ekstre" }));
+        var ekstreImport = UiBuilder.Buton("Ekstre içe aktar", "hayalet", "yukle", () => Gezgin.Sayfa("veri-aktarim", new { sekme = "ekstre" }));
         var cubuk = PkArayuz.FiltreCubugu(PkArayuz.Etiket("Hakediş"), secim, ekstreImport);
 
         var h = id != 0 ? app.Bul("hakedis", id) : null;
         if (h is null)
             return new SayfaIcerigi(UiBuilder.Dikey(16, cubuk, UiBuilder.Kart(UiBuilder.Bos("Mutabakat için önce pazaryerinin cari hesap ekstresini içe aktarın ya da hakediş kaydı oluşturun.", "terazi",
-                UiBuilder.Buton("Ekstre içe aktar", "ana", "yukle", () => Gezgin.Sayfa("veri-aktarim", new { konu = "ekstre" }))))));
+                UiBuilder.Buton("Ekstre içe aktar", "ana", "yukle", () => Gezgin.Sayfa("veri-aktarim", new { sekme = "ekstre" }))))));
 
         var kalemler = db.Satirlar("SELECT * FROM `hakedis_kalem` WHERE `hakedis_id` = ? ORDER BY `id`", id);
         var grup = new OrderedDictionary<long, Dictionary<string, decimal>>();

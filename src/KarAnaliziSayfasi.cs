@@ -104,10 +104,10 @@ public static class KarAnaliziSayfasi
                 if (r.UrunId == secUrun) { adUcu.Children.Add(UiBuilder.Yazi("şelalede gösteriliyor", true, 11.5, false, false)); }
                 return new object[]
                 {
-                    adUcu, PkArayuz.IkiSatir(Formatting.SayiBicim(r.Adet - r.IadeAdet), r.IadeAdet > 0 ? Formatting.SayiBicim(r.IadeAdet) + " iade" : null, false, sagda: true),
+                    adUcu, PkArayuz.IkiSatir(Formatting.SayiBicim(r.Adet - r.IadeAdet), r.IadeAdet > 0 ? Formatting.SayiBicim(r.IadeAdet) + " iade" : null, false, sag: true),
                     Formatting.ParaBicim(r.Brut), Formatting.ParaBicim(r.NetSatis), Formatting.ParaBicim(r.Komisyon), Formatting.ParaBicim(r.Kargo + r.Hizmet),
                     Formatting.ParaBicim(r.Reklam), Formatting.ParaBicim(r.Maliyet), Formatting.ParaBicim(r.IadeGideri),
-                    PkArayuz.IkiSatir(PkArayuz.Tutar(r.NetKar, true), "gerç. " + Formatting.ParaBicim(r.KarGerceklesen), false, sagda: true),
+                    PkArayuz.IkiSatir(PkArayuz.Tutar(r.NetKar, true), "gerç. " + Formatting.ParaBicim(r.KarGerceklesen), false, sag: true),
                     r.NetSatis > 0 ? "%" + Formatting.SayiKisa(r.NetKar / r.NetSatis * 100, 1) : "—",
                     r.Maliyet > 0 ? "%" + Formatting.SayiKisa(r.NetKar / r.Maliyet * 100, 1) : "—"
                 };

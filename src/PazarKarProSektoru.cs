@@ -228,9 +228,9 @@ public sealed class PazarKarProSektoru : ArayuzSektoru
         #endregion
 
         #region | Özel bloklar
-        d.PanoOzel(6, PkDetay.Yapilacaklar);
-        d.PanoOzel(7, PkDetay.KarOzeti);
-        d.PanoOzel(9, PkDetay.UrunSiralama);
+        d.PanoOzel(6, app => PkDetay.Yapilacaklar(app));
+        d.PanoOzel(7, app => PkDetay.KarOzeti(app));
+        d.PanoOzel(9, app => PkDetay.UrunSiralama(app));
         #endregion
 
         #region | Raporlar
@@ -272,21 +272,21 @@ public sealed class PazarKarProSektoru : ArayuzSektoru
         // if there are no open orders, that scenario is skipped.
         var siparis = app.Listele("siparis", new Kosul { ["durum"] = OrderHelpers.Acik }, "kargolama_son ASC", 1).FirstOrDefault();
         if (siparis is not null)
-            yield return new EkranSenaryosu("sayfa-siparis-hazirlama-kontrol", "s:siparis-hazirlama", new { modu = "kontrol", deger = siparis.Metin("siparis_no") });
-        yield return new EkranSenaryosu("sayfa-siparis-hazirlama-toplama", "s:siparis-hazirlama", new { modu = "toplama" });
+            yield return new EkranSenaryosu("sayfa-siparis-hazirlama-kontrol", "s:siparis-hazirlama", new { sekme = "kontrol", ara = siparis.Metin("siparis_no") });
+        yield return new EkranSenaryosu("sayfa-siparis-hazirlama-toplama", "s:siparis-hazirlama", new { sekme = "toplama" });
         // Up to three of the most urgent open orders are passed as comma-joined ids for the
         // thermal label page.
         var piki = app.Listele("siparis", new Kosul { ["durum"] = OrderHelpers.Acik }, "kargolama_son ASC", 3).Select(s => s.Id).ToList();
         if (piki.Count > 0)
-            yield return new EkranSenaryosu("sayfa-siparis-hazirlama-etiket", "s:siparis-hazirlama", new { modu = "termal", deger = string.Join(',', piki) });
+            yield return new EkranSenaryosu("sayfa-siparis-hazirlama-etiket", "s:siparis-hazirlama", new { etiket = "10x10", ids = string.Join(',', piki) });
         var ilan = app.Listele("ilan", new Kosul { ["fiyat_durumu"] = "dusuk_marj" }, "id ASC", 1).FirstOrDefault();
         if (ilan is not null)
-            yield return new EkranSenaryosu("sayfa-fiyat-hesaplayici-ilan", "s:fiyat-hesaplayici", new { kaynak = "ilan", id = ilan.Id });
+            yield return new EkranSenaryosu("sayfa-fiyat-hesaplayici-ilan", "s:fiyat-hesaplayici", new { v = "ilan", id = ilan.Id });
         var urunId = app.Db.DegerTam("SELECT k.`urun_id` FROM `siparis_kalem` k JOIN `siparis` s ON s.`id` = k.`siparis_id` WHERE s.`durum` <> 'iptal' GROUP BY k.`urun_id` ORDER BY SUM(k.`adet`) DESC LIMIT 1");
         // Zero means no order item outside cancelled orders, so the profit-analysis scenario is
         // skipped. The start date is 60 days back from today.
         if (urunId != 0)
-            yield return new EkranSenaryosu("sayfa-kar-analizi-urun", "s:kar-analizi", new { urunId, ilk = Formatting.TarihEkle(Formatting.Bugun(), -60, "day") });
+            yield return new EkranSenaryosu("sayfa-kar-analizi-urun", "s:kar-analizi", new { urun = urunId, bas = Formatting.TarihEkle(Formatting.Bugun(), -60, "day") });
         // A statement with a difference is preferred; otherwise the newest statement is used so
         // the reconciliation page still has data.
         var hakedis = app.Listele("hakedis", new Kosul { ["durum"] = "fark_var" }, "id DESC", 1).FirstOrDefault()
@@ -294,7 +294,7 @@ public sealed class PazarKarProSektoru : ArayuzSektoru
         if (hakedis is not null)
             yield return new EkranSenaryosu("sayfa-hakedis-mutabakat-fark", "s:hakedis-mutabakat", new { id = hakedis.Id });
         foreach (var sekme in new[] { "ekstre", "maliyet", "sayim", "disa", "kvkk" })
-            yield return new EkranSenaryosu($"sayfa-veri-aktarim-{sekme}", "s:veri-aktarim", new { modu = sekme });
+            yield return new EkranSenaryosu($"sayfa-veri-aktarim-{sekme}", "s:veri-aktarim", new { sekme });
     }
     #endregion
 }

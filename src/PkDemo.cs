@@ -1,6 +1,6 @@
-using ALMERO.Veri;
-using ALMERO.Arayuz;
-using ALMERO.Belge;
+using CY.Veri;
+using CY.Arayuz;
+using CY.Belge;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

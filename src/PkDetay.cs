@@ -117,7 +117,7 @@ public static class PkDetay
                 // The id is copied into a local so the click handler captures a plain value
                 // instead of the record.
                 long uid = u.Id;
-                var ekle = UiBuilder.Buton("İlan ekle", "ikincil", "ekle", () => Gezgin.YeniKayit("ilan", new { urunId = uid }));
+                var ekle = UiBuilder.Buton("İlan ekle", "ikincil", "ekle", () => Gezgin.YeniKayit("ilan", new { urun_id = uid }));
                 ekle.HorizontalAlignment = HorizontalAlignment.Left;
                 ilanKutusu.Children.Add(ekle);
             }
@@ -184,7 +184,7 @@ public static class PkDetay
             // The id is copied before the button handlers capture it.
             long mid = m.Id;
             var satir = new WrapPanel();
-            var yukle = UiBuilder.Buton("Sipariş raporu yükle", "ikincil", "yukle", () => Gezgin.Sayfa("veri-aktarim", new { tip = "siparis", magazaId = mid }));
+            var yukle = UiBuilder.Buton("Sipariş raporu yükle", "ikincil", "yukle", () => Gezgin.Sayfa("veri-aktarim", new { sekme = "siparis", magaza = mid }));
             yukle.Margin = new Thickness(0, 0, 8, 6);
             satir.Children.Add(yukle);
             satir.Children.Add(UiBuilder.Buton("Stok / fiyat şablonu indir", "hayalet", "indir", () => PkArayuz.Dene(app, () => PkRapor.Indir(app, "stok-fiyat-" + Formatting.KisaAdYap(app.GorunumAdi("magaza", mid), "-"), PkAktarim.StokFiyatSatirlari(app, mid), "Stok ve fiyat"))));
@@ -296,7 +296,7 @@ public static class PkDetay
         {
             Ekle("Kritik stoktaki ürün (sipariş önerisi)", db.DegerTam("SELECT COUNT(*) FROM `urun` WHERE `aktif` = 1 AND `kullanilabilir_stok` <= `kritik_stok`"), "turuncu", () => Gezgin.Rapor("stok-degeri"));
             if (OrderHelpers.KarGorur(app))
-                Ekle("Maliyeti girilmemiş ürün", db.DegerTam("SELECT COUNT(*) FROM `urun` WHERE `aktif` = 1 AND (`alis_maliyeti` IS NULL OR `alis_maliyeti` = 0)"), "kirmizi", () => Gezgin.Sayfa("veri-aktarim", new { tip = "maliyet" }));
+                Ekle("Maliyeti girilmemiş ürün", db.DegerTam("SELECT COUNT(*) FROM `urun` WHERE `aktif` = 1 AND (`alis_maliyeti` IS NULL OR `alis_maliyeti` = 0)"), "kirmizi", () => Gezgin.Sayfa("veri-aktarim", new { sekme = "maliyet" }));
         }
         if (app.Kimlik.Izin("fatura", "oku"))
             Ekle("Fatura son günü 2 gün içinde / geçmiş", db.DegerTam("SELECT COUNT(*) FROM `siparis` WHERE `fatura_durumu` <> 'kesildi' AND `durum` IN ('kargoya_verildi', 'teslim_edildi') AND `fatura_son_tarih` <= ?", Formatting.TarihEkle(Formatting.Bugun(), 2, "day")), "kirmizi", () => Gezgin.Sayfa("fatura-hazirlik"));
@@ -406,7 +406,7 @@ public static class PkDetay
             Grid.SetColumn(deger, 2);
             grid.Children.Add(deger);
             grid.ToolTip = "Kâr şelalesini göster";
-            grid.MouseLeftButtonUp += (_, _) => Gezgin.Sayfa("kar-analizi", new { urunId = uid });
+            grid.MouseLeftButtonUp += (_, _) => Gezgin.Sayfa("kar-analizi", new { urun = uid });
             return grid;
         }
     }

@@ -64,7 +64,7 @@ namespace PazarKarPro
 
         public static UIElement FiltreCubugu(string rapor, SayfaBaglami b, string bas, string bit,
             Action uygulaEk = null, IEnumerable<UIElement> ekGirdiler = null,
-            IEnumerable<UIElement> dugmeler = null)
+            params UIElement[] extra)
         {
             var basG = PkArayuz.TarihSecici(bas, 150); var bitG = PkArayuz.TarihSecici(bit, 150);
             var ogeler = new List<UIElement> { PkArayuz.Etiket("Dönem"), basG, UiBuilder.Yazi("–"), bitG };
@@ -77,7 +77,7 @@ namespace PazarKarPro
                 uygulaEk?.Invoke();
                 b.Yenile();
             }));
-            if (dugmeler != null) ogeler.AddRange(dugmeler);
+            ogeler.AddRange(extra);
             return PkArayuz.FiltreCubugu(ogeler.ToArray());
         }
 

@@ -1,8 +1,8 @@
 using System.Globalization;
 using System.Windows.Controls;
-using ALMERO.Arayuz;
-using ALMERO.Belge;
-using ALMERO.Veri;
+using CY.Arayuz;
+using CY.Belge;
+using CY.Veri;
 
 namespace PazarKarPro;
 
@@ -199,7 +199,7 @@ public static class PkRaporlar2
         // argument order GunFarki uses.
         foreach (Kayit r in geciken) { geciktirmis += OrderHelpers.F(r["beklenen_hakedis"]); int dG = Math.Abs(Formatting.GunFarki(bugun, r["beklenen_odeme"])); gecinceSatir.Add([r.Metin("siparis_no"), app.GorunumAdi("magaza", r.Tam("magaza_id")), Formatting.TarihBicim(r["teslim_tarihi"]), PkArayuz.Kalin(Formatting.TarihBicim(r["beklenen_odeme"]), "DangerBrush"), dG + " gün", PkArayuz.Kalin(Formatting.ParaBicim(r["beklenen_hakedis"]))]); }
 
-        SecimAlani sec = PkArayuz.Secim(new[] { 7, 14, 30, 60, 90 }.Select(x => new SecimOgesi(x.ToString(Inv), x + " gün")), gun.ToString(Inv), genislik: 140);
+        SecimAlani sec = PkArayuz.Secim(new[] { 7, 14, 30, 60, 90 }.Select(x => new SecimOgesi(x.ToString(Inv), x + " gün")), gun.ToString(Inv), null, genislik: 140);
         // Selecting the already-active value, or clearing the selection, does nothing. Otherwise
         // the choice is saved and the page rebuilds.
         sec.Degisti += (_, _) => { string? s2 = sec.SeciliDeger; if (s2 is null || s2 == gun.ToString(Inv)) return; PkRapor.SetStates("beklenen-odemeler", ("gun", s2)); b.Yenile(); };

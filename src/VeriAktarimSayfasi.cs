@@ -141,7 +141,7 @@ public static class VeriAktarimSayfasi
             () => PkAktarim.OrnekSablon(sekme), "Örnek şablon");
 
         return UiBuilder.Dikey(14,
-            PkArayuz.ZenginMetin(aciklama, donus: 13),
+            PkArayuz.ZenginMetin(aciklama, boyut: 13),
             UiBuilder.Form(alanlar.ToArray()),
             UiBuilder.Yatay(8, yukle, sablon));
     }
@@ -326,7 +326,7 @@ public static class VeriAktarimSayfasi
         var tablo = UiBuilder.Tablo(basliklar.Select((x, i) => new TabloSutunu(x, i >= 5, i is 0 or 4 ? "1.4*" : "Auto")).ToList(),
             gosterilen.Select(r => (IEnumerable<object>)r.Cast<object>().ToArray()).ToList(), bosIleti: "Aktif ilan yok.");
         return UiBuilder.Kart(UiBuilder.Dikey(14,
-            PkArayuz.ZenginMetin("Aktif ilanlar için **satış fiyatı ve gönderilecek stok** (kullanılabilir stok − güvenlik stoğu) listesi. Pazaryerinin toplu stok / fiyat güncelleme ekranına yükleyerek stokları elle girmeden eşitleyin; böylece fazla satış ve sipariş iptali önlenir.", donus: 13),
+            PkArayuz.ZenginMetin("Aktif ilanlar için **satış fiyatı ve gönderilecek stok** (kullanılabilir stok − güvenlik stoğu) listesi. Pazaryerinin toplu stok / fiyat güncelleme ekranına yükleyerek stokları elle girmeden eşitleyin; böylece fazla satış ve sipariş iptali önlenir.", boyut: 13),
             UiBuilder.Yatay(10, magazaSec, indir),
             PkArayuz.YatayKaydir(tablo, 900),
             UiBuilder.Ipucu(onizleme.Count - 1 > gosterilen.Count
@@ -346,7 +346,7 @@ public static class VeriAktarimSayfasi
         var icerik = new List<UIElement>
         {
             KvkkAciklamasi(gun),
-            PkArayuz.ZenginMetin("Maskelenmeyi bekleyen sipariş: **" + Formatting.SayiBicim(bekleyen, 0) + "**", donus: 13)
+            PkArayuz.ZenginMetin("Maskelenmeyi bekleyen sipariş: **" + Formatting.SayiBicim(bekleyen, 0) + "**", boyut: 13)
         };
         if (bekleyen > 0)
         {

@@ -56,7 +56,7 @@ namespace PazarKarPro
                 // invoice type.
                 bool ef = OrderHelpers.FaturaTuru(s.MetinVeyaNull("tckn_vkn")) == "e_fatura";
                 var belge = UiBuilder.Yatay(6, UiBuilder.Rozet(ef ? "e-Fatura" : "e-Arşiv", ef ? "mor" : "mavi"));
-                if (s.Metin("fatura_tipi") == "kurumsal") belge.Children.Add(UiBuilder.Yazi("kurumsal", boyut: 11.5));
+                if (s.Metin("fatura_tipi") == "kurumsal") belge.Children.Add(UiBuilder.Yazi("kurumsal", t: 11.5));
                 var sonGun = UiBuilder.Yatay(6, UiBuilder.Yazi(Formatting.TarihBicim(s["fatura_son_tarih"]), false, 12.8));
                 if (sure != null) sonGun.Children.Add(sure);
                 satirlar.Add(new object[]

@@ -146,10 +146,10 @@ public static class HakedisMutabakatSayfasi
         };
         // The row index maps into sirali, the same sorted list the rows were built from, so both
         // must keep the same order.
-        var tabloHam = UiBuilder.Tablo(sutunlar, satirlar, onSec: izinSip ? i => Gezgin.Ac("siparis", sirali[i].Siparis.Id) : null,
+        var tabloHam = UiBuilder.Tablo(sutunlar, satirlar, siraSec: izinSip ? i => Gezgin.Ac("siparis", sirali[i].Siparis.Id) : null,
             bos: "Ekstrede siparişle eşleşen satır yok.");
         var tabloE = UiBuilder.Tablo(new[] { new TabloSutunu("Tarih", false, "Auto", 0, false), new TabloSutunu("Sipariş no", false, "Auto", 0, false), new TabloSutunu("İşlem", false, "Auto", 0, false), new TabloSutunu("Açıklama", false, "2*", 0, true), new TabloSutunu("Tutar", true, "Auto", 0, false) }, eSatir, bos: "Eşleşmeyen satır yok.");
-        var tabloO = UiBuilder.Tablo(new[] { new TabloSutunu("Sipariş", false, "1.5*", 0, false), new TabloSutunu("Teslim", false, "Auto", 0, false), new TabloSutunu("Beklenen ödeme", false, "Auto", 0, false), new TabloSutunu("Beklenen hakediş", true, "Auto", 0, false) }, oSatir, onSec: izinSip ? i => Gezgin.Ac("siparis", odenmeyen[i].Id) : null, bos: "Vadesi dolup ödenmeyen sipariş yok.");
+        var tabloO = UiBuilder.Tablo(new[] { new TabloSutunu("Sipariş", false, "1.5*", 0, false), new TabloSutunu("Teslim", false, "Auto", 0, false), new TabloSutunu("Beklenen ödeme", false, "Auto", 0, false), new TabloSutunu("Beklenen hakediş", true, "Auto", 0, false) }, oSatir, siraSec: izinSip ? i => Gezgin.Ac("siparis", odenmeyen[i].Id) : null, bos: "Vadesi dolup ödenmeyen sipariş yok.");
 
         var ic = new SayfaIcerigi(UiBuilder.Dikey(16, cubuk, ozet,
             UiBuilder.Kart(PkArayuz.YatayKaydir(tabloHam, 980), "Sipariş bazında karşılaştırma (farklı olanlar üstte)"),

@@ -120,7 +120,7 @@ public static class KarAnaliziSayfasi
                     OrderHelpers.Yuzde(top.NetKar, top.NetSatis), OrderHelpers.Yuzde(top.NetKar, top.Maliyet)
                 }
                 : null,
-            satir: i => Navigate(satirlar[i].UrunId), bosMetin: "Bu dönemde satış yok.");
+            siraSec: i => Navigate(satirlar[i].UrunId), bos: "Bu dönemde satış yok.");
 
         // Şelale: varsayılan + ürün seçilince o ürünün şelalesi.
         var selaleBaslik = "Dönem toplamı";

@@ -465,7 +465,7 @@ public static class PkAktarim
                         if (yama.Count > 0)
                         {
                             app.Kaydet("siparis", yama, mevcutKayit.Id,
-                                secenek: KaydetSecenek.SessizSecenek);
+                                secenekler: KaydetSecenek.SessizSecenek);
                             sonuc.Guncel++;
                             tarihler.Add(OrderHelpers.Ilk10(mevcutKayit["siparis_tarihi"]));
                         }
@@ -582,7 +582,7 @@ public static class PkAktarim
                     // already set that field.
                     foreach (var (alan, deger) in ek) kayit.TryAdd(alan, deger);
                     app.Kaydet("siparis", kayit, kalemler: kalemKaydi,
-                        secenek: KaydetSecenek.SessizSecenek);
+                        secenekler: KaydetSecenek.SessizSecenek);
                     sonuc.Yeni++;
                     // Dates touched by this import are collected so that advertising cost can be
                     // redistributed for those days once the batch is done.
@@ -707,7 +707,7 @@ public static class PkAktarim
             ["durum"] = "bekliyor",
             ["notlar"] = "Cari hesap ekstresinden içe aktarıldı ("
                          + ekstreSatir.Count + " satır)."
-        }, null, ekstreSatir, secenek: KaydetSecenek.SessizSecenek);
+        }, null, ekstreSatir, secenekler: KaydetSecenek.SessizSecenek);
         // The matched-order count is read back from the saved record, so it reflects whatever the
         // save computed.
         var gm = app.Bul("hakedis", id);
@@ -783,7 +783,7 @@ public static class PkAktarim
                             ["kaynak_no"] = (object)("SAYIM-" + Saat.Simdi.ToString("yyyyMMdd", Inv)),
                             ["aciklama"] =
                                 "Stok sayımı: sayılan " + tam + ", sistem " + sistem,
-                        }, secenek: new KaydetSecenek { Sessiz = true, Denetim = false });
+                        }, secenekler: new KaydetSecenek { Sessiz = true, Denetim = false });
                         sonuc.Fark += Math.Abs(miktar);
                     }
 
@@ -805,7 +805,7 @@ public static class PkAktarim
                 // A row with no usable cost values causes no save and is not counted.
                 if (yama.Count > 0)
                 {
-                    app.Kaydet("urun", yama, urunId, secenek: KaydetSecenek.SessizSecenek);
+                    app.Kaydet("urun", yama, urunId, secenekler: KaydetSecenek.SessizSecenek);
                     sonuc.Guncel++;
                 }
             }

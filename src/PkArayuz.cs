@@ -67,7 +67,7 @@ public static class PkArayuz
         var at = app.Varlik(v).Alan(alan);
         var kod = Cevir.Metin(deger);
         // Empty or null values show a muted dash instead of a badge.
-        if (kod.Length == 0) return UiBuilder.Yazi("—", muted: true, t: 13, ortala: true);
+        if (kod.Length == 0) return UiBuilder.Yazi("—", muted: true, t: 13, sec: true);
         // When the field has no color map, or the code is not in it, the badge falls back to gray.
         var renk = at?.Renkler != null && at.Renkler.TryGetValue(kod, out var r) ? r : "gri";
         return UiBuilder.Rozet(app.Goster(v, alan, deger), renk);
@@ -324,7 +324,7 @@ public static class PkArayuz
     {
         // A null or blank value shows a placeholder text instead of a barcode.
         veri = (veri ?? "").Trim();
-        if (veri.Length == 0) return UiBuilder.Yazi("Barkod yok", muted: true, t: 13, ortala: true);
+        if (veri.Length == 0) return UiBuilder.Yazi("Barkod yok", muted: true, t: 13, sec: true);
         var (modul, toplam) = OrderHelpers.Code128Cubuklar(veri);
         // The bars are drawn at their natural module width, and the Viewbox with Fill then
         // stretches them to the requested height and the available width.

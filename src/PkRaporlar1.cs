@@ -54,7 +54,7 @@ public static class PkRaporlar1
         {
             "Toplam", Formatting.SayiBicim(toA, 0), Formatting.ParaBicim(toB), null, Formatting.ParaBicim(toN),
             OrderHelpers.Yuzde(toK, toN, 1), OrderHelpers.Yuzde(toKg, toN, 1), null, Formatting.ParaBicim(toKr), OrderHelpers.Yuzde(toKr, toN, 1),
-        }, i => Gezgin.Ac("magaza", satirlar[i].Magaza.Id), bosMesaj: "Mağaza yok.");
+        }, i => Gezgin.Ac("magaza", satirlar[i].Magaza.Id), bos: "Mağaza yok.");
 
         var grafik = UiBuilder.CubukGrafik(satirlar.Select(s => (s.Ad, (double)s.Totals.Brut)), "para", 170, "ana");
         return new SayfaIcerigi(UiBuilder.Dikey(16,
@@ -144,7 +144,7 @@ public static class PkRaporlar1
                     : kalem ? PkArayuz.Tutar(v[alan]) : Formatting.ParaBicim(v[alan]));
             satirlar.Add(hucreler.ToArray());
         }
-        var tablo = UiBuilder.Tablo(sutun, satirlar, bosMesaj: "Kayıt bulunamadı.");
+        var tablo = UiBuilder.Tablo(sutun, satirlar, bos: "Kayıt bulunamadı.");
 
         var grafik = UiBuilder.CubukGrafik(aylar.Select(a => (a.Etiket, (double)Math.Max(0m, veri[a.Ay]["faaliyet"]))), "para", 170, "ana");
         var kk = UiBuilder.Dikey(16,
@@ -289,7 +289,7 @@ public static class PkRaporlar1
             doküm.Add(dugme);
         }
         satirlar.Add(doküm.ToArray());
-        var tablo = UiBuilder.Tablo(sutun, satirlar, bosMesaj: "Kayıt bulunamadı.");
+        var tablo = UiBuilder.Tablo(sutun, satirlar, bos: "Kayıt bulunamadı.");
 
         return new SayfaIcerigi(UiBuilder.Dikey(16,
             PkRapor.FiltreCubugu("stopaj-kdv", b, bas, bit, null, null,

@@ -131,7 +131,7 @@ public static class SiparisHazirlamaSayfasi
                 Formatting.TarihSaatBicim(s["siparis_tarihi"]),
                 UiBuilder.Dikey(2,
                     PkArayuz.SecimRozeti(app, "siparis", "sure_durumu", durum),
-                    UiBuilder.Yazi(OrderHelpers.KalanSureMetni(s), boyut: 11.5, renk: true)),
+                    UiBuilder.Yazi(OrderHelpers.KalanSureMetni(s), t: 11.5, muted: true)),
                 UiBuilder.Yazi(OrderHelpers.KalemOzeti(app, s.Id, 3), false, 12.8, false, true),
                 (s.Metin("ilce") + " / " + s.Metin("il")).Trim(' ', '/'),
                 PkArayuz.SecimRozeti(app, "siparis", "durum", s["durum"]),
@@ -292,11 +292,11 @@ public static class SiparisHazirlamaSayfasi
         AddInfoItem(PkArayuz.Kalin(s.Metin("siparis_no")));
         AddInfoItem(UiBuilder.Yazi(app.GorunumAdi("magaza", s.Tam("magaza_id"))));
         AddInfoItem(PkArayuz.SecimRozeti(app, "siparis", "durum", s["durum"]));
-        AddInfoItem(UiBuilder.Yazi(s.Metin("musteri_adi") + " · " + (s.Metin("ilce") + " / " + s.Metin("il")).Trim(' ', '/'), renk: true));
+        AddInfoItem(UiBuilder.Yazi(s.Metin("musteri_adi") + " · " + (s.Metin("ilce") + " / " + s.Metin("il")).Trim(' ', '/'), muted: true));
         if (gonderiHazir)
         {
             AddInfoItem(PkArayuz.SecimRozeti(app, "siparis", "sure_durumu", s["sure_durumu"]));
-            AddInfoItem(UiBuilder.Yazi(OrderHelpers.KalanSureMetni(s), renk: true, boyut: 12));
+            AddInfoItem(UiBuilder.Yazi(OrderHelpers.KalanSureMetni(s), muted: true, t: 12));
         }
 
         var okunanHucre = new List<TextBlock>();
@@ -770,7 +770,7 @@ public static class SiparisHazirlamaSayfasi
 
     private static TextBlock Mono(string metin)
     {
-        var t = UiBuilder.Yazi(metin, renk: false, boyut: 12.5);
+        var t = UiBuilder.Yazi(metin, muted: false, t: 12.5);
         t.SetResourceReference(TextBlock.FontFamilyProperty, "MonoFont");
         return t;
     }

@@ -249,7 +249,7 @@ public static class VeriAktarimSayfasi
         var eksik = app.Listele("urun", kosul, "ad ASC", 100);
         var tablo = UiBuilder.Tablo(new[] { new TabloSutunu("Ürün", false, "2*"), new TabloSutunu("Stok kodu", false, "Auto"), new TabloSutunu("Barkod", false, "Auto") },
             eksik.Select(u => (IEnumerable<object>)new object[] { u.Metin("ad"), u.Metin("stok_kodu"), u.Metin("barkod") }).ToList(),
-            satirTiklama: i =>
+            siraSec: i =>
             {
                 // The tab is redrawn only when the edit dialog reports true, so the list drops
                 // products whose cost was just entered.
@@ -257,7 +257,7 @@ public static class VeriAktarimSayfasi
                 {
                     git("maliyet", 0);
                 }
-            }, bosIleti: "Maliyeti eksik aktif ürün yok.");
+            }, bos: "Maliyeti eksik aktif ürün yok.");
         return UiBuilder.Dikey(16,
             UiBuilder.Kart(icerik, "Toplu maliyet güncelle"),
             UiBuilder.Kart(tablo, "Maliyeti girilmemiş ürünler (" + eksik.Count + ")", null, eksik.Count > 0 ? "Satıra tıklayınca ürün kartı düzenlemeye açılır." : null));
@@ -324,7 +324,7 @@ public static class VeriAktarimSayfasi
         // Columns from index 5 onward get the true flag. Columns 0 and 4 are given a wider 1.4*
         // share.
         var tablo = UiBuilder.Tablo(basliklar.Select((x, i) => new TabloSutunu(x, i >= 5, i is 0 or 4 ? "1.4*" : "Auto")).ToList(),
-            gosterilen.Select(r => (IEnumerable<object>)r.Cast<object>().ToArray()).ToList(), bosIleti: "Aktif ilan yok.");
+            gosterilen.Select(r => (IEnumerable<object>)r.Cast<object>().ToArray()).ToList(), bos: "Aktif ilan yok.");
         return UiBuilder.Kart(UiBuilder.Dikey(14,
             PkArayuz.ZenginMetin("Aktif ilanlar için **satış fiyatı ve gönderilecek stok** (kullanılabilir stok − güvenlik stoğu) listesi. Pazaryerinin toplu stok / fiyat güncelleme ekranına yükleyerek stokları elle girmeden eşitleyin; böylece fazla satış ve sipariş iptali önlenir.", boyut: 13),
             UiBuilder.Yatay(10, magazaSec, indir),
@@ -375,9 +375,9 @@ public static class VeriAktarimSayfasi
                 })));
         }
         var iznekurali = UiBuilder.Dikey(6,
-            UiBuilder.Yazi("• Muhasebe rolü alıcı adı, telefon ve adresi göremez; yalnızca fatura bilgilerini görür.", donus: 13, sec: true),
-            UiBuilder.Yazi("• Maliyet ve kâr alanları yalnızca yönetici ve muhasebe rollerine gösterilir.", donus: 13, sec: true),
-            UiBuilder.Yazi("• Tüm ekleme, değişiklik ve silmeler işlem kaydına yazılır (Yönetim › İşlem Geçmişi).", donus: 13, sec: true));
+            UiBuilder.Yazi("• Muhasebe rolü alıcı adı, telefon ve adresi göremez; yalnızca fatura bilgilerini görür.", t: 13, sec: true),
+            UiBuilder.Yazi("• Maliyet ve kâr alanları yalnızca yönetici ve muhasebe rollerine gösterilir.", t: 13, sec: true),
+            UiBuilder.Yazi("• Tüm ekleme, değişiklik ve silmeler işlem kaydına yazılır (Yönetim › İşlem Geçmişi).", t: 13, sec: true));
 
         return UiBuilder.Dikey(16,
             UiBuilder.Kart(UiBuilder.Dikey(12, icerik.ToArray()), "KVKK — alıcı verilerinin maskelenmesi"),

@@ -1,0 +1,147 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Threading;
+using CY.Belge;
+using CY.Veri;
+
+namespace CY.Arayuz;
+
+/// <summary>
+/// A record's card over the main window: its fields, the sector's panel, its child rows, and the
+/// actions, documents, edit and delete the record allows. It redraws when records change.
+/// </summary>
+public sealed class KayitPenceresi : Window
+{
+    readonly AnaPencere ana;
+    readonly VarlikTanimi v;
+    ScrollViewer? kaydirici;
+    bool yenilenecek;
+
+    internal string Varlik { get; }
+    internal long Id { get; }
+
+    public KayitPenceresi(AnaPencere ana, string varlik, long id)
+    {
+        this.ana = ana;
+        Varlik = varlik;
+        Id = id;
+        v = ana.App.Varlik(varlik);
+        Owner = ana;
+        Width = 980;
+        Height = 760;
+        ShowInTaskbar = false;
+        WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        SetResourceReference(BackgroundProperty, "BackgroundBrush");
+        Ciz();
+        KayitIslemleri.Degisti += Degisti;
+        Closed += (_, _) => KayitIslemleri.Degisti -= Degisti;
+    }
+
+    Uygulama App => ana.App;
+
+    static string Tekil(VarlikTanimi v) => v.Tekil is { Length: > 0 } t ? t : v.Baslik;
+
+    // The panel may show other records (listings of a product, items of an order), so any change redraws it.
+    void Degisti(string varlik, long id)
+    {
+        if (yenilenecek) return;
+        yenilenecek = true;
+        Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() =>
+        {
+            yenilenecek = false;
+            if (IsLoaded) Ciz();
+        }));
+    }
+
+    void Ciz()
+    {
+        // Deleted meanwhile (here or elsewhere): the card has nothing left to show.
+        if (App.Bul(Varlik, Id) is not { } k)
+        {
+            Close();
+            return;
+        }
+        var ad = App.GorunumAdi(Varlik, k);
+        Title = $"{Tekil(v)} · {ad}";
+
+        var dugmeler = new WrapPanel { Margin = new Thickness(0, 12, 0, 0) };
+        void Dugme(Button b)
+        {
+            b.Margin = new Thickness(0, 0, 8, 8);
+            dugmeler.Children.Add(b);
+        }
+        for (var i = 0; i < v.Islemler.Count; i++)
+        {
+            var islem = v.Islemler[i];
+            if (App.Davranis.IslemAcik(Varlik, i, k, App))
+                Dugme(UiBuilder.Buton(islem.Baslik, "ana", islem.Ikon, () => ana.SayfaAc(islem.Sayfa, islem.Parametreler, false, Varlik, Id)));
+        }
+        foreach (var b in App.Tanim.Belgeler.Where(b => b.Varlik == Varlik && App.Davranis.BelgeAcik(b.Anahtar, k, App)))
+            Dugme(UiBuilder.Buton(b.Baslik, "ikincil", "yazdir", () => Gezgin.Yazdir(Varlik, Id, b.Anahtar)));
+        if (App.Kimlik.Izin(Varlik, "yaz"))
+        {
+            if (FormPenceresi.Duzenlenebilir(v)) Dugme(UiBuilder.Buton("Düzenle", "ikincil", null, () => Gezgin.Duzenle(Varlik, Id)));
+            Dugme(UiBuilder.Buton("Sil", "tehlike", null, () => { if (Sil(App, v, k)) Close(); }));
+        }
+
+        var ust = new Border { Padding = new Thickness(28, 18, 28, 10), BorderThickness = new Thickness(0, 0, 0, 1),
+            Child = UiBuilder.Dikey(2, UiBuilder.UstBaslik(Tekil(v)), UiBuilder.Baslik(ad, 2), dugmeler) };
+        ust.SetResourceReference(Border.BackgroundProperty, "CardBrush");
+        ust.SetResourceReference(Border.BorderBrushProperty, "LineBrush");
+        DockPanel.SetDock(ust, Dock.Top);
+
+        var alanlar = v.Alanlar.Values.Where(a => a.Etiket.Length > 0)
+            .Select(a => new KeyValuePair<string, object>(a.Etiket, Deger(a, k))).ToList();
+        var govde = UiBuilder.Dikey(16, UiBuilder.Kart(UiBuilder.TanimListesi(alanlar, 2), "Bilgiler"));
+        if (AnaPencere.Dene(() => App.Davranis.Detay(Varlik, k, App)) is UIElement ek) govde.Children.Add(UiBuilder.Kart(ek));
+        if (v.Kalem is { } kalemAdi && App.Tanim.VarlikBul(kalemAdi) is { } kv) govde.Children.Add(UiBuilder.Kart(Kalemler(kv), kv.Baslik));
+
+        var konum = kaydirici?.VerticalOffset ?? 0;
+        kaydirici = new ScrollViewer
+        {
+            Content = new Border { Padding = new Thickness(28, 20, 28, 28), Child = govde },
+            VerticalScrollBarVisibility = ScrollBarVisibility.Auto, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
+        };
+        var sv = kaydirici;
+        if (konum > 0) sv.Loaded += (_, _) => sv.ScrollToVerticalOffset(konum);
+        Content = new DockPanel { Children = { ust, kaydirici } };
+    }
+
+    /// <summary>A field's value as shown: a choice with a colour as a badge, a file as a link that opens it.</summary>
+    object Deger(AlanTanimi a, Kayit k)
+    {
+        var metin = App.Goster(Varlik, a.Ad, k[a.Ad]);
+        if (metin.Length == 0) return "—";
+        if (a.Renkler?.GetValueOrDefault(k.Metin(a.Ad)) is { } renk) return UiBuilder.Rozet(metin, renk, true);
+        if (a.Tur == "dosya") return UiBuilder.Baglanti(Path.GetFileName(metin), () => Yazdirici.Ac(metin));
+        return metin;
+    }
+
+    UIElement Kalemler(VarlikTanimi kv)
+    {
+        var alanlar = (kv.Liste.Count > 0 ? kv.Liste.Select(kv.Alan).OfType<AlanTanimi>() : kv.Kolonlar.Where(a => a.Ad != Varlik + "_id")).ToList();
+        var satirlar = App.Kalemler(Varlik, Id);
+        return UiBuilder.Tablo(
+            alanlar.Select(a => new TabloSutunu(a.Etiket, FormPenceresi.Sayisal(a))),
+            satirlar.Select(s => alanlar.Select(a => (object?)App.Goster(kv.Ad, a.Ad, s[a.Ad]))),
+            null, null, "Kalem yok.");
+    }
+
+    /// <summary>Deletes after a confirmation, through the delete hooks; a refusal (Hata) is shown. True when deleted.</summary>
+    internal static bool Sil(Uygulama app, VarlikTanimi v, Kayit k)
+    {
+        if (!Ileti.TehlikeliOnay($"\"{app.GorunumAdi(v.Ad, k)}\" kalıcı olarak silinecek. Devam edilsin mi?", Tekil(v) + " sil", "Sil"))
+            return false;
+        try
+        {
+            app.Sil(v.Ad, k.Id);
+        }
+        catch (Hata h)
+        {
+            app.Bildir("hata", h.Message);
+            return false;
+        }
+        app.Bildir("basari", Tekil(v) + " silindi.");
+        return true;
+    }
+}

@@ -1,1 +1,0 @@
-namespace QuestPDF.Infrastructure; internal static class Yer { }

@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Text.Json;
-using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
 using CY.Veri;
@@ -46,12 +45,12 @@ public sealed class FormPenceresi : Window
         this.id = id;
         var k = id is { } n ? app.Bul(v.Ad, n) ?? throw new Hata("Kayıt bulunamadı; silinmiş olabilir.") : Varsayilanlar(app, v);
         foreach (var (ad, deger) in onDegerler)
-            if (AlanAdi(ad) is { } alan) k[alan] = deger;
+            if (v.Alan(ad) is not null) k[ad] = deger;
         var tekil = v.Tekil is { Length: > 0 } t ? t : v.Baslik;
         Title = id is null ? "Yeni " + Formatting.TrKucuk(tekil) : $"{tekil} · {app.GorunumAdi(v.Ad, k)}";
 
         var form = new List<(UIElement, AlanGenisligi)>();
-        foreach (var a in v.Alanlar.Values.Where(a => Duzenlenir(v, a)))
+        foreach (var a in v.Alanlar.Values.Where(a => Duzenlenir(v, a) && app.Gorunur(v.Ad, a, k)))
         {
             var (kutu, oku) = Kontrol(app, a, k[a.Ad], a.Etiket + (a.Zorunlu ? " *" : ""), iliskiler);
             var hata = UiBuilder.Yazi("", false, 12, false, true);
@@ -96,14 +95,6 @@ public sealed class FormPenceresi : Window
     internal static bool Duzenlenebilir(VarlikTanimi v) => v.Alanlar.Values.Any(a => Duzenlenir(v, a));
 
     internal static bool Sayisal(AlanTanimi a) => a.Tur is "tam" or "ondalik" or "para" or "oran";
-
-    // A preset named like a field, or in camel case for one ("urunId" → "urun_id").
-    string? AlanAdi(string ad)
-    {
-        if (v.Alan(ad) is not null) return ad;
-        var yilan = Regex.Replace(ad, "([a-z0-9])([A-Z])", "$1_$2").ToLowerInvariant();
-        return v.Alan(yilan) is not null ? yilan : null;
-    }
 
     /// <summary>A new record as the form starts it: the registered defaults, then the definition's.</summary>
     static Kayit Varsayilanlar(Uygulama app, VarlikTanimi v)

@@ -90,11 +90,11 @@ public sealed class KayitPenceresi : Window
         ust.SetResourceReference(Border.BorderBrushProperty, "LineBrush");
         DockPanel.SetDock(ust, Dock.Top);
 
-        var alanlar = v.Alanlar.Values.Where(a => a.Etiket.Length > 0)
+        var alanlar = v.Alanlar.Values.Where(a => a.Etiket.Length > 0 && App.Gorunur(Varlik, a, k))
             .Select(a => new KeyValuePair<string, object>(a.Etiket, Deger(a, k))).ToList();
         var govde = UiBuilder.Dikey(16, UiBuilder.Kart(UiBuilder.TanimListesi(alanlar, 2), "Bilgiler"));
         if (AnaPencere.Dene(() => App.Davranis.Detay(Varlik, k, App)) is UIElement ek) govde.Children.Add(UiBuilder.Kart(ek));
-        if (v.Kalem is { } kalemAdi && App.Tanim.VarlikBul(kalemAdi) is { } kv) govde.Children.Add(UiBuilder.Kart(Kalemler(kv), kv.Baslik));
+        if (v.Kalem is { } kalemAdi && App.Tanim.VarlikBul(kalemAdi) is { } kv) govde.Children.Add(UiBuilder.Kart(Kalemler(kv, k), kv.Baslik));
 
         var konum = kaydirici?.VerticalOffset ?? 0;
         kaydirici = new ScrollViewer
@@ -117,9 +117,10 @@ public sealed class KayitPenceresi : Window
         return metin;
     }
 
-    UIElement Kalemler(VarlikTanimi kv)
+    UIElement Kalemler(VarlikTanimi kv, Kayit k)
     {
-        var alanlar = (kv.Liste.Count > 0 ? kv.Liste.Select(kv.Alan).OfType<AlanTanimi>() : kv.Kolonlar.Where(a => a.Ad != Varlik + "_id")).ToList();
+        var alanlar = (kv.Liste.Count > 0 ? kv.Liste.Select(kv.Alan).OfType<AlanTanimi>() : kv.Kolonlar.Where(a => a.Ad != Varlik + "_id"))
+            .Where(a => App.Gorunur(Varlik, a, k)).ToList();
         var satirlar = App.Kalemler(Varlik, Id);
         return UiBuilder.Tablo(
             alanlar.Select(a => new TabloSutunu(a.Etiket, FormPenceresi.Sayisal(a))),

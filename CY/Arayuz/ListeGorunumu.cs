@@ -70,7 +70,7 @@ sealed class ListeGorunumu : DockPanel
             for (var i = 0; i < n; i++)
             {
                 var a = sutunlar[i];
-                hucre[i] = app.Goster(v.Ad, a.Ad, k[a.Ad]);
+                hucre[i] = app.Gorunur(v.Ad, a, k) ? app.Goster(v.Ad, a.Ad, k[a.Ad]) : "";
                 var renk = a.Renkler?.GetValueOrDefault(k.Metin(a.Ad));
                 zemin[i] = renk is null ? null : Tema.Zemin(renk);
                 yazi[i] = renk is null ? metin : Tema.Renk(renk);

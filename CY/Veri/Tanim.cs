@@ -102,6 +102,8 @@ public sealed class AlanTanimi
     public Dictionary<string, string>? Renkler { get; init; }
     /// <summary>The entity a "iliski" field points at.</summary>
     public string? Iliski { get; init; }
+    /// <summary>A Sanal flag of the entity ("kar_gorunur", "kvkk_gorunur"): the field is shown only where it is "1".</summary>
+    public string? Gorunurluk { get; init; }
     /// <summary>Default for new records (number, text or bool).</summary>
     public JsonElement? Varsayilan { get; init; }
 

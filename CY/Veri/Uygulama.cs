@@ -320,6 +320,13 @@ public sealed class Uygulama : IDisposable
         return satirlar;
     }
 
+    /// <summary>
+    /// Whether the current user may see a field of a record (a child row's field: of its parent
+    /// record): the field's flag, a Sanal field of that entity, is "1".
+    /// </summary>
+    public bool Gorunur(string varlik, AlanTanimi a, Kayit k) => a.Gorunurluk is not { } bayrak
+        || (k.ContainsKey(bayrak) ? k[bayrak] : Davranis.Sanallar(varlik).FirstOrDefault(s => s.Alan == bayrak).Hesap?.Invoke(k, this))?.ToString() == "1";
+
     /// <summary>Virtual fields in registration order, so a later one can read an earlier one.</summary>
     Kayit Sanallar(string varlik, Kayit k)
     {

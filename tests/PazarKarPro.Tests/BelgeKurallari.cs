@@ -81,7 +81,7 @@ public class BelgeKurallari
         // The marked amount is drawn in another (bold) face than the text around it.
         var harfler = sayfa.Letters.Where(l => !string.IsNullOrWhiteSpace(l.Value)).ToList();
         var dizi = string.Concat(harfler.Select(l => l.Value));
-        string Yuz(string parca) => harfler[dizi.IndexOf(parca, StringComparison.Ordinal)].FontName;
+        string Yuz(string parca) => harfler[dizi.IndexOf(parca, StringComparison.Ordinal)].FontName ?? "";
         Assert.NotEqual(Yuz("Ödenecek"), Yuz("1.234,56"));
         Assert.Equal(Yuz("Ödenecek"), Yuz("(iadeyok)"));
     }

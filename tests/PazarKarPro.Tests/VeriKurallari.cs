@@ -103,7 +103,7 @@ public class VeriKurallari
         var bildirimler = new List<(string, string)>();
         app.Bildirildi += (tur, mesaj) => bildirimler.Add((tur, mesaj));
         var duyurular = new List<(string, long)>();
-        void Dinle(string v, long id) { lock (duyurular) duyurular.Add((v, id)); }
+        void Dinle(string v, long id) => duyurular.Add((v, id));
         KayitIslemleri.Degisti += Dinle;
         long a;
         try
@@ -120,7 +120,7 @@ public class VeriKurallari
 
         Assert.Equal(1, Say(app, "SELECT COUNT(*) FROM `islem_kaydi` WHERE `islem` = 'ekle' AND `varlik` = 'alis' AND `kayit_id` = ?", a));
         Assert.Contains(("basari", "Alış kaydedildi."), bildirimler);
-        lock (duyurular) Assert.Contains(("alis", a), duyurular);
+        Assert.Contains(("alis", a), duyurular);
     }
 
     [Fact]

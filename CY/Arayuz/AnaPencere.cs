@@ -82,9 +82,9 @@ public sealed class AnaPencere : Window
 
         menu.Items.Add(Oge("Pano", null, PanoAc));
         foreach (var v in App.Tanim.Varliklar.Values)
-            if (v.Menu is { } grup && App.Kimlik.Izin(v.Ad, "oku")) Ekle(grup, v.Baslik, v.Ikon, () => ListeAc(v.Ad, []));
-        foreach (var s in App.Tanim.Sayfalar) Ekle(s.Menu ?? "Araçlar", s.Baslik, s.Ikon, () => SayfaAc(s.Anahtar, null, false));
-        foreach (var r in App.Tanim.Raporlar) Ekle(r.Menu ?? "Raporlar", r.Baslik, r.Ikon, () => SayfaAc(r.Anahtar, null, true));
+            if (v.Menu is { } grup && App.Kimlik.Izin(v.Ad, "oku")) Ekle(grup, v.Baslik, null, () => ListeAc(v.Ad, []));
+        foreach (var s in App.Tanim.Sayfalar) Ekle(s.Menu ?? "Araçlar", s.Baslik, null, () => SayfaAc(s.Anahtar, null, false));
+        foreach (var r in App.Tanim.Raporlar) Ekle(r.Menu ?? "Raporlar", r.Baslik, null, () => SayfaAc(r.Anahtar, null, true));
         // Settings and the log are the company's, so only its administrator changes and reads them.
         if (App.Kimlik.Yonetici)
         {

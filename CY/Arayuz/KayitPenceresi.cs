@@ -74,7 +74,7 @@ public sealed class KayitPenceresi : Window
         {
             var islem = v.Islemler[i];
             if (App.Davranis.IslemAcik(Varlik, i, k, App))
-                Dugme(UiBuilder.Buton(islem.Baslik, "ana", islem.Ikon, () => ana.SayfaAc(islem.Sayfa, islem.Parametreler, false, Varlik, Id)));
+                Dugme(UiBuilder.Buton(islem.Baslik, "ana", null, () => ana.SayfaAc(islem.Sayfa, islem.Parametreler, false, Varlik, Id)));
         }
         foreach (var b in App.Tanim.Belgeler.Where(b => b.Varlik == Varlik && App.Davranis.BelgeAcik(b.Anahtar, k, App)))
             Dugme(UiBuilder.Buton(b.Baslik, "ikincil", "yazdir", () => Gezgin.Yazdir(Varlik, Id, b.Anahtar)));

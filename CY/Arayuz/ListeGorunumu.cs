@@ -52,7 +52,7 @@ sealed class ListeGorunumu : DockPanel
         Children.Add(ust);
 
         tablo = TabloKur();
-        bos = UiBuilder.Bos(filtre.Count > 0 ? "Bu filtreye uyan kayıt yok." : "Henüz kayıt yok.", v.Ikon ?? "liste");
+        bos = UiBuilder.Bos(filtre.Count > 0 ? "Bu filtreye uyan kayıt yok." : "Henüz kayıt yok.", "liste");
         var kart = UiBuilder.Kart(new Grid { Children = { tablo, bos } }, padding: new Thickness(4));
         Children.Add(kart);
         Yenile();

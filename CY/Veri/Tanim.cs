@@ -25,8 +25,6 @@ public sealed class Tanim
     static readonly JsonSerializerOptions Secenekler = new()
     {
         PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower,
-        ReadCommentHandling = JsonCommentHandling.Skip,
-        AllowTrailingCommas = true,
     };
 
     /// <summary>Reads "Tanim.json" embedded in the sector's assembly.</summary>
@@ -62,7 +60,6 @@ public sealed class VarlikTanimi
     public string Tekil { get; init; } = "";
     /// <summary>Menu group; null keeps the entity out of the menu (child tables).</summary>
     public string? Menu { get; init; }
-    public string? Ikon { get; init; }
     /// <summary>Fields joined with " · " make the display name (GorunumAdi).</summary>
     public List<string> Gorunum { get; init; } = new();
     /// <summary>List columns, in order.</summary>
@@ -117,13 +114,13 @@ public sealed class AlanTanimi
 }
 
 /// <summary>An action of an entity: a page opened on the record (SayfaBaglami.Varlik/Id).</summary>
-public sealed record IslemTanimi(string Baslik, string Sayfa, string? Ikon = null, Dictionary<string, string>? Parametreler = null);
+public sealed record IslemTanimi(string Baslik, string Sayfa, Dictionary<string, string>? Parametreler = null);
 
 /// <summary>A printable document of an entity's record.</summary>
 public sealed record BelgeTanimi(string Anahtar, string Varlik, string Baslik);
 
 /// <summary>A report or page with its menu group.</summary>
-public sealed record SayfaTanimi(string Anahtar, string Baslik, string? Menu = null, string? Ikon = null);
+public sealed record SayfaTanimi(string Anahtar, string Baslik, string? Menu = null);
 
 /// <summary>A role: the administrator may do all; others read and write the listed entities.</summary>
 public sealed record RolTanimi(string Baslik, bool Yonetici = false, List<string>? Oku = null, List<string>? Yaz = null);

@@ -28,8 +28,9 @@ public sealed class AnaPencere : Window
     {
         Sektor = sektor;
         App = app;
-        Width = 1360;
-        Height = 860;
+        // Never larger than the work area, so the title bar and the close button stay on a 1366×768 screen.
+        Width = Math.Min(1360, SystemParameters.WorkArea.Width);
+        Height = Math.Min(860, SystemParameters.WorkArea.Height);
         MinWidth = 900;
         MinHeight = 600;
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
@@ -147,7 +148,9 @@ public sealed class AnaPencere : Window
 
     internal void PanoAc() => Git(() =>
     {
-        var bloklar = App.Davranis.PanoBloklari.OrderBy(b => b.Key).Select(b => Dene(() => b.Value(App))).OfType<UIElement>().ToArray();
+        // Each block on a card, as the record window does with its panel: the blocks draw no surface of their own.
+        var bloklar = App.Davranis.PanoBloklari.OrderBy(b => b.Key).Select(b => Dene(() => b.Value(App))).OfType<UIElement>()
+            .Select(e => (UIElement)UiBuilder.Kart(e)).ToArray();
         Goster("Pano", App.Ayar("firma_adi"),
             bloklar.Length > 0 ? UiBuilder.Dikey(16, bloklar) : UiBuilder.Bos("Panoda gösterilecek bir şey yok.", "grafik"), null);
     }, _ => true);

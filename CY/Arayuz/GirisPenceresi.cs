@@ -27,7 +27,7 @@ public sealed class GirisPenceresi : Window
         firma = Uygulama.Ac(sektor, Yollar.VarsayilanKlasor(sektor.Marka.AsciiAd));
         Title = sektor.Marka.Ad;
         Width = 980;
-        Height = 640;
+        Height = Math.Min(640, SystemParameters.WorkArea.Height);
         ResizeMode = ResizeMode.CanMinimize;
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
         SetResourceReference(BackgroundProperty, "CardBrush");

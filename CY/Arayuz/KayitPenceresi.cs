@@ -28,7 +28,7 @@ public sealed class KayitPenceresi : Window
         v = ana.App.Varlik(varlik);
         Owner = ana;
         Width = 980;
-        Height = 760;
+        Height = Math.Min(760, SystemParameters.WorkArea.Height);
         ShowInTaskbar = false;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         SetResourceReference(BackgroundProperty, "BackgroundBrush");

@@ -128,7 +128,7 @@ sealed class ListeGorunumu : DockPanel
         {
             if (g.SelectedItem is not Satir s) return;
             if (e.Key == Key.Enter) Gezgin.Ac(v.Ad, s.Kayit.Id);
-            else if (e.Key == Key.Delete) KayitPenceresi.Sil(app, v, s.Kayit);
+            else if (e.Key == Key.Delete && app.Kimlik.Izin(v.Ad, "yaz")) KayitPenceresi.Sil(app, v, s.Kayit);
             else return;
             e.Handled = true;
         };

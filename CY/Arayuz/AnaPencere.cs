@@ -249,7 +249,7 @@ public sealed class AnaPencere : Window
             }
             return UiBuilder.Kart(UiBuilder.Form([.. alanlar]), baslik);
         }
-        var firma = Bolum("Firma bilgileri", App.Tanim.FirmaAyarlari, a => App.Ayar(a.Anahtar) ?? FormPenceresi.JsonDegeri(a.Varsayilan));
+        var firma = Bolum("Firma bilgileri", App.Tanim.FirmaAyarlari, a => App.Ayar(a.Anahtar) ?? Uygulama.JsonDegeri(a.Varsayilan));
         var program = Bolum("Program ayarları", App.Tanim.Ayarlar, a => App.SektorAyar(a.Anahtar));
         var kaydet = UiBuilder.Buton("Kaydet", "ana", "onay", () =>
         {

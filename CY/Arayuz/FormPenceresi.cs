@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using CY.Veri;
@@ -43,7 +42,7 @@ public sealed class FormPenceresi : Window
         this.app = app;
         this.v = v;
         this.id = id;
-        var k = id is { } n ? app.Bul(v.Ad, n) ?? throw new Hata("Kayıt bulunamadı; silinmiş olabilir.") : Varsayilanlar(app, v);
+        var k = id is { } n ? app.Bul(v.Ad, n) ?? throw new Hata("Kayıt bulunamadı; silinmiş olabilir.") : app.VarsayilanlarIle(v.Ad, new Kayit());
         foreach (var (ad, deger) in onDegerler)
             if (v.Alan(ad) is not null) k[ad] = deger;
         var tekil = v.Tekil is { Length: > 0 } t ? t : v.Baslik;
@@ -95,26 +94,6 @@ public sealed class FormPenceresi : Window
     internal static bool Duzenlenebilir(VarlikTanimi v) => v.Alanlar.Values.Any(a => Duzenlenir(v, a));
 
     internal static bool Sayisal(AlanTanimi a) => a.Tur is "tam" or "ondalik" or "para" or "oran";
-
-    /// <summary>A new record as the form starts it: the registered defaults, then the definition's.</summary>
-    static Kayit Varsayilanlar(Uygulama app, VarlikTanimi v)
-    {
-        var k = new Kayit();
-        foreach (var (alan, deger) in app.Davranis.Varsayilanlar(v.Ad))
-            if (!k.ContainsKey(alan)) k[alan] = deger(app);
-        foreach (var a in v.Alanlar.Values)
-            if (!a.Sanal && !k.ContainsKey(a.Ad) && JsonDegeri(a.Varsayilan) is { } d) k[a.Ad] = d;
-        return k;
-    }
-
-    internal static object? JsonDegeri(JsonElement? j) => j?.ValueKind switch
-    {
-        JsonValueKind.Number => j.Value.TryGetInt64(out var l) ? l : j.Value.GetDecimal(),
-        JsonValueKind.String => j.Value.GetString(),
-        JsonValueKind.True => 1L,
-        JsonValueKind.False => 0L,
-        _ => null,
-    };
 
     /// <summary>
     /// The input for a field by its type and the function that reads it back as Kaydet takes it;
@@ -223,11 +202,11 @@ public sealed class FormPenceresi : Window
             satirlar.Add(satir);
             govde.Children.Insert(govde.Children.IndexOf(ekle), g);
         }
-        ekle.Click += (_, _) => Ekle(Varsayilanlar(app, kv));
+        ekle.Click += (_, _) => Ekle(app.VarsayilanlarIle(kv.Ad, new Kayit()));
         govde.Children.Add(ekle);
         foreach (var k in mevcut) Ekle(k);
         // A new record starts with one empty row to fill in.
-        if (mevcut.Count == 0) Ekle(Varsayilanlar(app, kv));
+        if (mevcut.Count == 0) Ekle(app.VarsayilanlarIle(kv.Ad, new Kayit()));
 
         // A row keeps its id, so Kaydet updates it rather than inserting it again.
         kalemler = () => satirlar.Select(s =>

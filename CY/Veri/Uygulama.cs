@@ -202,7 +202,7 @@ public sealed class Uygulama : IDisposable
     }
 
     /// <summary>Registered defaults, then the definition's; each only where the key is absent.</summary>
-    Kayit VarsayilanlarIle(string varlik, Kayit k)
+    public Kayit VarsayilanlarIle(string varlik, Kayit k)
     {
         foreach (var (alan, deger) in Davranis.Varsayilanlar(varlik))
             if (!k.ContainsKey(alan)) k[alan] = deger(this);
@@ -438,10 +438,11 @@ public sealed class Uygulama : IDisposable
 
     static bool Dogru(object? d) => d is bool b ? b : Cevir.Metin(d).Trim().ToLowerInvariant() is "1" or "true" or "evet";
 
-    static object? JsonDegeri(JsonElement j) => j.ValueKind switch
+    /// <summary>A default from the definition as a record value: a number, text, or a bool as 1/0.</summary>
+    public static object? JsonDegeri(JsonElement? j) => j?.ValueKind switch
     {
-        JsonValueKind.Number => j.TryGetInt64(out var l) ? l : j.GetDecimal(),
-        JsonValueKind.String => j.GetString(),
+        JsonValueKind.Number => j.Value.TryGetInt64(out var l) ? l : j.Value.GetDecimal(),
+        JsonValueKind.String => j.Value.GetString(),
         JsonValueKind.True => 1,
         JsonValueKind.False => 0,
         _ => null,

@@ -72,9 +72,9 @@ public static class BelgeServisi
     /// <summary>A document headed with the company settings; yatay turns the page for wide tables.</summary>
     public static BelgeYazici Yazici(Uygulama app, string baslik, string? altBaslik, string? belgeNo, DateTime tarih, bool yatay = false)
     {
-        var firma = app.Ayar("firma_adi", app.Tanim.Ad) ?? app.Tanim.Ad;
+        var firma = app.Ayar("firma_adi") ?? app.Tanim.Ad;
         var bilgi = string.Join(" · ", new[] { "firma_adres", "firma_telefon", "firma_eposta" }
-            .Select(a => app.Ayar(a, string.Empty)).Where(x => !string.IsNullOrWhiteSpace(x)));
+            .Select(a => app.Ayar(a)).Where(x => !string.IsNullOrWhiteSpace(x)));
         return new BelgeYazici(baslik, altBaslik, belgeNo, tarih, yatay, firma, bilgi);
     }
 
@@ -94,7 +94,7 @@ public static class BelgeServisi
         {
             var hucreler = sat.Append(toplam ?? []).Select(r => i < r.Count ? r[i] : null).ToList();
             var kelime = hucreler.Append(b).Max(h => Uzunluk(h, ' ', '\n'));
-            return Math.Max(Math.Clamp(hucreler.Append(null).Max(h => Uzunluk(h, '\n')), 3, 24), kelime) + 2f;
+            return Math.Max(Math.Clamp(hucreler.Max(h => Uzunluk(h, '\n')), 3, 24), kelime) + 2f;
         }).ToArray();
         var boyut = bas.Count > 9 ? 7.5f : 8.5f;
         hedef.Bloklar.Add(c => c.Column(col =>

@@ -152,7 +152,7 @@ public static class ExcelHizmeti
             XLDataType.Number when v.GetNumber() is var d && d == Math.Floor(d) && Math.Abs(d) < 1e15 => ((long)d).ToString(Inv),
             XLDataType.Number => v.GetNumber().ToString("0.###############", Inv).Replace('.', ','),
             XLDataType.Boolean => v.GetBoolean() ? "1" : "0",
-            XLDataType.DateTime => v.GetDateTime().ToString("yyyy-MM-dd HH:mm:ss", Inv),
+            XLDataType.DateTime => Formatting.TarihSaat(v.GetDateTime()),
             XLDataType.TimeSpan => v.GetTimeSpan().ToString(@"hh\:mm\:ss", Inv),
             _ => null,
         };

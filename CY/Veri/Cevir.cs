@@ -41,9 +41,7 @@ public static class Cevir
             case long l: return l;
             case int i: return i;
             case bool b: return b ? 1 : 0;
-            case double or float:
-                var d = Convert.ToDouble(deger, Inv);
-                return double.IsFinite(d) && Math.Abs(d) < 7.9e28 ? (decimal)d : 0;
+            case double or float: return Sigarsa(deger) ?? 0;
             case string s:
                 s = s.Trim();
                 if (decimal.TryParse(s, NumberStyles.Float, Inv, out var sonuc)) return sonuc;
@@ -70,11 +68,14 @@ public static class Cevir
         string s => s,
         bool b => b ? "1" : "0",
         decimal m => SayiMetni(m),
-        double or float => Convert.ToDouble(deger, Inv) is var d && double.IsFinite(d) && Math.Abs(d) < 7.9e28
-            ? SayiMetni((decimal)d) : Convert.ToString(deger, Inv) ?? "",
-        DateTime t => t.TimeOfDay == TimeSpan.Zero ? t.ToString("yyyy-MM-dd", Inv) : t.ToString("yyyy-MM-dd HH:mm:ss", Inv),
+        double or float => Sigarsa(deger) is { } m ? SayiMetni(m) : Convert.ToString(deger, Inv) ?? "",
+        DateTime t => t.TimeOfDay == TimeSpan.Zero ? Formatting.Gun(t) : Formatting.TarihSaat(t),
         _ => Convert.ToString(deger, Inv) ?? "",
     };
+
+    /// <summary>A double or float as decimal; null when infinite, NaN or beyond decimal's range.</summary>
+    static decimal? Sigarsa(object kayan) =>
+        Convert.ToDouble(kayan, Inv) is var d && double.IsFinite(d) && Math.Abs(d) < 7.9e28 ? (decimal)d : null;
 
     static string SayiMetni(decimal m) => m == 0 ? "0" : m.ToString("0.############################", Inv);
 
@@ -107,7 +108,7 @@ public static class Alan
     {
         var parca = (metin ?? "").Trim().Split(' ', 'T')[0];
         return DateTime.TryParseExact(parca, GunBicimleri, CultureInfo.InvariantCulture, DateTimeStyles.None, out var t)
-            ? t.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : null;
+            ? Formatting.Gun(t) : null;
     }
 
     public static bool EpostaGecerli(string? eposta)

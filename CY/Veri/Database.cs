@@ -81,14 +81,16 @@ public sealed class Database : IDisposable
         }
     }
 
-    /// <summary>INSERT of the given columns; returns the new id.</summary>
-    internal long Ekle(string tablo, IReadOnlyList<string> alanlar, IEnumerable<object?> degerler)
+    /// <summary>INSERT of the record's keys that are columns (others, like virtual fields, are skipped); returns the new id.</summary>
+    internal long Ekle(string tablo, Kayit degerler)
     {
+        var kolon = Kolonlar(tablo);
+        var alanlar = degerler.Keys.Where(kolon.Contains).ToList();
         lock (kilit)
         {
             Calistir(alanlar.Count == 0 ? $"INSERT INTO {Ad(tablo)} DEFAULT VALUES"
                 : $"INSERT INTO {Ad(tablo)} ({string.Join(", ", alanlar.Select(Ad))}) VALUES ({string.Join(", ", alanlar.Select(_ => "?"))})",
-                degerler.ToArray());
+                [.. alanlar.Select(a => degerler[a])]);
             return DegerTam("SELECT last_insert_rowid()");
         }
     }
@@ -187,7 +189,7 @@ public sealed class Database : IDisposable
     {
         null => DBNull.Value,
         decimal m => (double)m,
-        DateTime t => t.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture),
+        DateTime t => Formatting.TarihSaat(t),
         bool b => b ? 1L : 0L,
         _ => d,
     };

@@ -18,7 +18,7 @@ public static class Formatting
     /// <summary>Grouped number with fixed decimals: "1.234", "1.234,50".</summary>
     public static string SayiBicim(object? deger, int ondalik = 0)
     {
-        var d = Math.Round(Cevir.Ondalik(deger), ondalik, MidpointRounding.AwayFromZero);
+        var d = Yuvarla(deger, ondalik);
         var metin = Math.Abs(d).ToString(ondalik > 0 ? "#,0." + new string('0', ondalik) : "#,0", Inv);
         return (d < 0 ? "-" : "") + TurkceAyrac(metin);
     }
@@ -26,10 +26,12 @@ public static class Formatting
     /// <summary>At most enFazla decimals, no trailing zeros, no grouping, so SayiCoz reads it back.</summary>
     public static string SayiKisa(object? deger, int enFazla = 2)
     {
-        var d = Math.Round(Cevir.Ondalik(deger), enFazla, MidpointRounding.AwayFromZero);
+        var d = Yuvarla(deger, enFazla);
         if (d == 0) return "0";
         return d.ToString(enFazla > 0 ? "0." + new string('#', enFazla) : "0", Inv).Replace('.', ',');
     }
+
+    static decimal Yuvarla(object? deger, int ondalik) => Math.Round(Cevir.Ondalik(deger), ondalik, MidpointRounding.AwayFromZero);
 
     static string TurkceAyrac(string invariant) =>
         string.Concat(invariant.Select(c => c switch { ',' => '.', '.' => ',', _ => c }));
@@ -59,7 +61,7 @@ public static class Formatting
     /// <summary>An amount in Turkish words: 1234.50 → "bin iki yüz otuz dört Türk lirası elli kuruş".</summary>
     public static string Yaziyla(object? tutar)
     {
-        var d = Math.Round(Cevir.Ondalik(tutar), 2, MidpointRounding.AwayFromZero);
+        var d = Yuvarla(tutar, 2);
         var lira = (long)decimal.Truncate(Math.Abs(d));
         var kurus = (int)((Math.Abs(d) - lira) * 100);
         var metin = (d < 0 ? "eksi " : "") + (lira == 0 ? "sıfır" : Sozcuk(lira)) + " Türk lirası";
@@ -94,9 +96,13 @@ public static class Formatting
     #endregion
 
     #region | Dates
-    public static string Bugun() => Saat.Bugun.ToString("yyyy-MM-dd", Inv);
-    public static string Simdi() => Saat.Simdi.ToString("yyyy-MM-dd HH:mm:ss", Inv);
-    public static string AyBasi() => new DateTime(Saat.Bugun.Year, Saat.Bugun.Month, 1).ToString("yyyy-MM-dd", Inv);
+    /// <summary>The stored forms of a day and of a moment, which text comparisons in SQL rely on.</summary>
+    public static string Gun(DateTime t) => t.ToString("yyyy-MM-dd", Inv);
+    public static string TarihSaat(DateTime t) => t.ToString("yyyy-MM-dd HH:mm:ss", Inv);
+
+    public static string Bugun() => Gun(Saat.Bugun);
+    public static string Simdi() => TarihSaat(Saat.Simdi);
+    public static string AyBasi() => Gun(new DateTime(Saat.Bugun.Year, Saat.Bugun.Month, 1));
 
     /// <summary>"dd.MM.yyyy"; null, blank or unparsable → "".</summary>
     public static string TarihBicim(object? t) => Cevir.Tarih(t) is { } d ? d.ToString("dd.MM.yyyy", Inv) : "";
@@ -110,7 +116,7 @@ public static class Formatting
     {
         if (birim != "day") throw new ArgumentException("Desteklenmeyen birim: " + birim, nameof(birim));
         var t = (Cevir.Tarih(tarih) ?? Saat.Bugun).AddDays(miktar);
-        return t.ToString(tarih.Trim().Length > 10 ? "yyyy-MM-dd HH:mm:ss" : "yyyy-MM-dd", Inv);
+        return tarih.Trim().Length > 10 ? TarihSaat(t) : Gun(t);
     }
 
     /// <summary>Calendar days from bas to bit (negative when bit is earlier); unreadable → 0.</summary>

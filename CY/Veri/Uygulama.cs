@@ -122,7 +122,7 @@ public sealed class Uygulama : IDisposable
             Kayit yeni;
             if (id is > 0)
             {
-                eski = Db.Satir($"SELECT * FROM {Database.Ad(varlik)} WHERE `id` = ?", id) ?? throw new Hata("Kayıt bulunamadı.");
+                eski = Satir(varlik, id.Value) ?? throw new Hata("Kayıt bulunamadı.");
                 yeni = eski.Kopya();
                 foreach (var (alan, deger) in kayit) yeni[alan] = deger;
             }
@@ -141,20 +141,15 @@ public sealed class Uygulama : IDisposable
             foreach (var kanca in Davranis.KaydetOnceKancalari(varlik)) kanca(yeni, eski, this, kancaKalemleri);
             if (sec.Denetim) Denetle(v, yeni, kv, kancaKalemleri, varlik + "_id");
 
-            var kolon = Db.Kolonlar(varlik);
             long kayitId;
-            if (eski is null)
-            {
-                var alanlar = yeni.Keys.Where(kolon.Contains).ToList();
-                kayitId = Db.Ekle(varlik, alanlar, alanlar.Select(a => yeni[a]));
-            }
+            if (eski is null) kayitId = Db.Ekle(varlik, yeni);
             else
             {
                 kayitId = eski.Id;
                 // Only changed columns, so a row a hook already updated is not written back stale.
                 var degisen = new Kayit();
-                foreach (var a in yeni.Keys.Where(kolon.Contains))
-                    if (!Ayni(eski[a], yeni[a])) degisen[a] = yeni[a];
+                foreach (var (a, d) in yeni)
+                    if (!Ayni(eski[a], d)) degisen[a] = d;
                 Db.Guncelle(varlik, degisen, kayitId);
             }
 
@@ -180,7 +175,6 @@ public sealed class Uygulama : IDisposable
     {
         var anahtar = varlik + "_id";
         var mevcut = Db.KolonTam($"SELECT `id` FROM {Database.Ad(kalemAdi)} WHERE {Database.Ad(anahtar)} = ?", ustId).ToHashSet();
-        var kolon = Db.Kolonlar(kalemAdi);
         var kalan = new HashSet<long>();
         foreach (var (satirId, s) in satirlar)
         {
@@ -191,11 +185,7 @@ public sealed class Uygulama : IDisposable
                 kalan.Add(satirId);
                 s["id"] = satirId;
             }
-            else
-            {
-                var alanlar = s.Keys.Where(kolon.Contains).ToList();
-                s["id"] = Db.Ekle(kalemAdi, alanlar, alanlar.Select(a => s[a]));
-            }
+            else s["id"] = Db.Ekle(kalemAdi, s);
         }
         foreach (var silinecek in mevcut.Except(kalan))
             Db.Calistir($"DELETE FROM {Database.Ad(kalemAdi)} WHERE `id` = ?", silinecek);
@@ -222,7 +212,7 @@ public sealed class Uygulama : IDisposable
             k[alan] = k[alan] switch
             {
                 bool b => b ? 1 : 0,
-                DateTime t => t.ToString(a?.Tur == "tarih" ? "yyyy-MM-dd" : "yyyy-MM-dd HH:mm:ss", Inv),
+                DateTime t => a?.Tur == "tarih" ? Formatting.Gun(t) : Formatting.TarihSaat(t),
                 string s when a is not null && string.IsNullOrWhiteSpace(s) && a.Tur is not ("metin" or "uzun_metin") => null,
                 string s when a is not null => s.Trim(),
                 var d => d,
@@ -264,7 +254,7 @@ public sealed class Uygulama : IDisposable
         if (!Kimlik.Izin(varlik, "yaz")) throw new Hata($"{Baslik(v)} silme yetkiniz yok.");
         Db.Islem(() =>
         {
-            var k = Db.Satir($"SELECT * FROM {Database.Ad(varlik)} WHERE `id` = ?", id) ?? throw new Hata("Kayıt bulunamadı.");
+            var k = Satir(varlik, id) ?? throw new Hata("Kayıt bulunamadı.");
             var ad = GorunumAdi(varlik, k);
             foreach (var kanca in Davranis.SilOnceKancalari(varlik)) kanca(k, this);
             if (KalemTablosu(varlik) is { } kalemAdi)
@@ -282,8 +272,7 @@ public sealed class Uygulama : IDisposable
     public Kayit? Bul(string varlik, long id)
     {
         Varlik(varlik);
-        var k = Db.Satir($"SELECT * FROM {Database.Ad(varlik)} WHERE `id` = ?", id);
-        return k is null ? null : Sanallar(varlik, k);
+        return Satir(varlik, id) is { } k ? Sanallar(varlik, k) : null;
     }
 
     public List<Kayit> Listele(string varlik, Kosul? kosul = null, string? siralama = null, int? limit = null)
@@ -326,6 +315,9 @@ public sealed class Uygulama : IDisposable
     /// </summary>
     public bool Gorunur(string varlik, AlanTanimi a, Kayit k) => a.Gorunurluk is not { } bayrak
         || (k.ContainsKey(bayrak) ? k[bayrak] : Davranis.Sanallar(varlik).FirstOrDefault(s => s.Alan == bayrak).Hesap?.Invoke(k, this))?.ToString() == "1";
+
+    /// <summary>The stored row alone: no virtual fields.</summary>
+    Kayit? Satir(string varlik, long id) => Db.Satir($"SELECT * FROM {Database.Ad(varlik)} WHERE `id` = ?", id);
 
     /// <summary>Virtual fields in registration order, so a later one can read an earlier one.</summary>
     Kayit Sanallar(string varlik, Kayit k)
@@ -387,7 +379,7 @@ public sealed class Uygulama : IDisposable
         var v = Varlik(varlik);
         // Virtual fields cost queries; they are computed only when the display name uses one.
         var k = v.Gorunum.Any(a => v.Alan(a)?.Sanal == true) ? Bul(varlik, id)
-            : Db.Satir($"SELECT * FROM {Database.Ad(varlik)} WHERE `id` = ?", id);
+            : Satir(varlik, id);
         return k is null ? "" : GorunumAdi(varlik, k);
     }
 
@@ -461,7 +453,10 @@ public sealed class Uygulama : IDisposable
         eposta = eposta.Trim().ToLowerInvariant();
         if (Db.DegerTam("SELECT COUNT(*) FROM `kullanici` WHERE `eposta` = ?", eposta) > 0)
             throw new Hata($"{eposta} adresiyle bir kullanıcı zaten var.");
-        return Db.Ekle("kullanici", ["ad_soyad", "eposta", "sifre_ozeti", "rol", "aktif"], [adSoyad.Trim(), eposta, SifreOzeti(sifre), rol, 1]);
+        return Db.Ekle("kullanici", new Kayit
+        {
+            ["ad_soyad"] = adSoyad.Trim(), ["eposta"] = eposta, ["sifre_ozeti"] = SifreOzeti(sifre), ["rol"] = rol, ["aktif"] = 1,
+        });
     }
 
     /// <summary>Signs in: the identity becomes the user's; false on a wrong e-mail or password.</summary>

@@ -140,8 +140,13 @@ namespace QuestPDF.Elements
             }
         }
 
+        // Rows, columns and paging measure the same text at the same width again and again, and
+        // drawing lays it out once more; the last layout is kept for them.
+        (float W, TextStyle? Taban, List<Cizgi> Cizgiler)? son;
+
         List<Cizgi> Diz(float w)
         {
+            if (son is { } s && s.W == w && ReferenceEquals(s.Taban, Varsayilan)) return s.Cizgiler;
             var taban = Varsayilan ?? new TextStyle();
             var cizgiler = new List<Cizgi> { new() };
             foreach (var (yazi, t) in tanim.Parcalar)
@@ -182,6 +187,7 @@ namespace QuestPDF.Elements
                         foreach (var p in parcalar) cizgiler[^1].Ekle(p);
                 }
             }
+            son = (w, Varsayilan, cizgiler);
             return cizgiler;
         }
 

@@ -12,7 +12,6 @@ namespace CY.Arayuz;
 /// </summary>
 public sealed class AnaPencere : Window
 {
-    internal ArayuzSektoru Sektor { get; }
     internal Uygulama App { get; }
 
     readonly Border govde = new();
@@ -21,13 +20,14 @@ public sealed class AnaPencere : Window
     int surum;
     Action? ciz;
     Func<string, bool> ilgili = _ => false;
-    bool yenilenecek;
+    // Deferred and merged: one save announces several entities in a row.
+    readonly Action yenile;
     ScrollViewer? kaydirici;
 
-    public AnaPencere(ArayuzSektoru sektor, Uygulama app)
+    public AnaPencere(Uygulama app)
     {
-        Sektor = sektor;
         App = app;
+        yenile = Ertele(Dispatcher, DispatcherPriority.Background, () => ciz?.Invoke());
         // Never larger than the work area, so the title bar and the close button stay on a 1366×768 screen.
         Width = Math.Min(1360, SystemParameters.WorkArea.Width);
         Height = Math.Min(860, SystemParameters.WorkArea.Height);
@@ -58,7 +58,7 @@ public sealed class AnaPencere : Window
         PanoAc();
     }
 
-    void BaslikYaz() => Title = $"{Sektor.Marka.Ad} · {App.Ayar("firma_adi") ?? ""} · {App.Kimlik.AdSoyad}";
+    void BaslikYaz() => Title = $"{App.Sektor.Marka.Ad} · {App.Ayar("firma_adi") ?? ""} · {App.Kimlik.AdSoyad}";
 
     #region | Menu
     Menu MenuKur()
@@ -121,21 +121,9 @@ public sealed class AnaPencere : Window
         ust.Children.Add(UiBuilder.Dikey(2, UiBuilder.Baslik(baslik, 1), altBaslik is null ? null : UiBuilder.Yazi(altBaslik, true, 13, false, true)));
         DockPanel.SetDock(ust, Dock.Top);
 
-        UIElement alt;
-        if (kaydir)
-        {
-            // A redraw of the same view keeps its scroll position.
-            var konum = kaydirici?.VerticalOffset ?? 0;
-            var sv = new ScrollViewer
-            {
-                Content = new Border { Padding = new Thickness(28, 0, 28, 28), Child = icerik },
-                VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
-                HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
-            };
-            if (konum > 0) sv.Loaded += (_, _) => sv.ScrollToVerticalOffset(konum);
-            alt = kaydirici = sv;
-        }
-        else alt = new Border { Padding = new Thickness(28, 0, 28, 20), Child = icerik };
+        // A redraw of the same view keeps its scroll position.
+        UIElement alt = kaydir ? kaydirici = UiBuilder.Kaydirici(icerik, new Thickness(28, 0, 28, 28), kaydirici)
+            : new Border { Padding = new Thickness(28, 0, 28, 20), Child = icerik };
         govde.Child = new DockPanel { Children = { ust, alt } };
     }
 
@@ -144,6 +132,22 @@ public sealed class AnaPencere : Window
     {
         try { return f(); }
         catch (Exception e) { return UiBuilder.Uyari(e is Hata ? e.Message : $"Bu bölüm çizilemedi: {e.Message}", "hata"); }
+    }
+
+    /// <summary>Runs ciz once on the dispatcher for any number of calls made before it runs.</summary>
+    internal static Action Ertele(Dispatcher d, DispatcherPriority oncelik, Action ciz)
+    {
+        var bekliyor = false;
+        return () =>
+        {
+            if (bekliyor) return;
+            bekliyor = true;
+            d.BeginInvoke(oncelik, new Action(() =>
+            {
+                bekliyor = false;
+                ciz();
+            }));
+        };
     }
 
     internal void PanoAc() => Git(() =>
@@ -187,7 +191,6 @@ public sealed class AnaPencere : Window
         }
         var baslik = (rapor ? App.Tanim.Raporlar : App.Tanim.Sayfalar).FirstOrDefault(s => s.Anahtar == ad)?.Baslik ?? ad;
         int benim = 0;
-        var bekliyor = false;
         SayfaBaglami? b = null;
         void Ciz()
         {
@@ -199,16 +202,10 @@ public sealed class AnaPencere : Window
             }
         }
         // Yenile is called from handlers of the content it replaces, so it redraws after they return.
-        b = new SayfaBaglami(ad, parametreler, () =>
+        b = new SayfaBaglami(ad, parametreler, Ertele(Dispatcher, DispatcherPriority.Normal, () =>
         {
-            if (bekliyor) return;
-            bekliyor = true;
-            Dispatcher.BeginInvoke(new Action(() =>
-            {
-                bekliyor = false;
-                if (surum == benim) Ciz();
-            }));
-        }, varlik, id);
+            if (surum == benim) Ciz();
+        }), varlik, id);
         Git(Ciz, _ => false);
         benim = surum;
     }
@@ -225,12 +222,12 @@ public sealed class AnaPencere : Window
             acik.Activate();
             return;
         }
-        if (App.Bul(varlik, id) is null)
+        if (App.Bul(varlik, id) is not { } k)
         {
             App.Bildir("uyari", "Kayıt bulunamadı; silinmiş olabilir.");
             return;
         }
-        new KayitPenceresi(this, varlik, id).Show();
+        new KayitPenceresi(this, varlik, k).Show();
     }
 
     /// <summary>The sector settings and the company settings of the definition, saved together.</summary>
@@ -274,7 +271,7 @@ public sealed class AnaPencere : Window
         string KayitAdi(Kayit k)
         {
             var v = App.Tanim.VarlikBul(k.Metin("varlik"));
-            var ad = v is null ? k.Metin("varlik") : v.Tekil is { Length: > 0 } t ? t : v.Baslik;
+            var ad = v is null ? k.Metin("varlik") : KayitPenceresi.Tekil(v);
             return k.Tam("kayit_id") > 0 ? $"{ad} #{k.Tam("kayit_id")}" : ad;
         }
         var tablo = UiBuilder.Tablo(
@@ -311,15 +308,8 @@ public sealed class AnaPencere : Window
         zaman.Start();
     }
 
-    // Deferred and merged: one save announces several entities in a row.
     void Degisti(string varlik, long id)
     {
-        if (yenilenecek || !ilgili(varlik)) return;
-        yenilenecek = true;
-        Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() =>
-        {
-            yenilenecek = false;
-            ciz?.Invoke();
-        }));
+        if (ilgili(varlik)) yenile();
     }
 }

@@ -107,7 +107,7 @@ static class Kabuk
         };
         var giris = new GirisPenceresi(sektor);
         if (giris.ShowDialog() != true || giris.Acilan is null) return 0;
-        var pencere = new AnaPencere(sektor, giris.Acilan);
+        var pencere = new AnaPencere(giris.Acilan);
         uygulama.ShutdownMode = ShutdownMode.OnMainWindowClose;
         uygulama.MainWindow = pencere;
         return uygulama.Run(pencere);
@@ -122,7 +122,7 @@ static class Kabuk
         var app = Baslat.DemoAc(sektor, gecici);
         Directory.CreateDirectory(klasor);
         // Off screen, but a real window, so Loaded handlers and layout run as for a user.
-        var pencere = new AnaPencere(sektor, app)
+        var pencere = new AnaPencere(app)
         {
             WindowStartupLocation = WindowStartupLocation.Manual, Left = -20000, Top = 0,
             Width = 1440, Height = 900, ShowInTaskbar = false, ShowActivated = false,

@@ -45,8 +45,7 @@ public sealed class FormPenceresi : Window
         var k = id is { } n ? app.Bul(v.Ad, n) ?? throw new Hata("Kayıt bulunamadı; silinmiş olabilir.") : app.VarsayilanlarIle(v.Ad, new Kayit());
         foreach (var (ad, deger) in onDegerler)
             if (v.Alan(ad) is not null) k[ad] = deger;
-        var tekil = v.Tekil is { Length: > 0 } t ? t : v.Baslik;
-        Title = id is null ? "Yeni " + Formatting.TrKucuk(tekil) : $"{tekil} · {app.GorunumAdi(v.Ad, k)}";
+        Title = id is null ? YeniBasligi(v) : $"{KayitPenceresi.Tekil(v)} · {app.GorunumAdi(v.Ad, k)}";
 
         var form = new List<(UIElement, AlanGenisligi)>();
         foreach (var a in v.Alanlar.Values.Where(a => Duzenlenir(v, a) && app.Gorunur(v.Ad, a, k)))
@@ -72,12 +71,7 @@ public sealed class FormPenceresi : Window
         alt.SetResourceReference(Border.BackgroundProperty, "CardBrush");
         alt.SetResourceReference(Border.BorderBrushProperty, "LineBrush");
         DockPanel.SetDock(alt, Dock.Bottom);
-        var kaydirici = new ScrollViewer
-        {
-            Content = new Border { Padding = new Thickness(24, 20, 24, 24), Child = govde },
-            VerticalScrollBarVisibility = ScrollBarVisibility.Auto, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
-        };
-        Content = new DockPanel { Children = { alt, kaydirici } };
+        Content = new DockPanel { Children = { alt, UiBuilder.Kaydirici(govde, new Thickness(24, 20, 24, 24)) } };
 
         Width = v.Kalem is null ? 820 : 1040;
         SizeToContent = SizeToContent.Height;
@@ -94,6 +88,12 @@ public sealed class FormPenceresi : Window
     internal static bool Duzenlenebilir(VarlikTanimi v) => v.Alanlar.Values.Any(a => Duzenlenir(v, a));
 
     internal static bool Sayisal(AlanTanimi a) => a.Tur is "tam" or "ondalik" or "para" or "oran";
+
+    /// <summary>Fields that get a wider column in grids and lists.</summary>
+    internal static bool Genis(AlanTanimi a) => a.Tur is "metin" or "uzun_metin" or "iliski";
+
+    /// <summary>"Yeni ürün": the new-record form's title and the list's button.</summary>
+    internal static string YeniBasligi(VarlikTanimi v) => "Yeni " + Formatting.TrKucuk(KayitPenceresi.Tekil(v));
 
     /// <summary>
     /// The input for a field by its type and the function that reads it back as Kaydet takes it;
@@ -158,7 +158,7 @@ public sealed class FormPenceresi : Window
         {
             var g = new Grid();
             foreach (var a in kolonlar)
-                g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(a.Tur is "iliski" or "metin" or "uzun_metin" ? 2.2 : 1, GridUnitType.Star) });
+                g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(Genis(a) ? 2.2 : 1, GridUnitType.Star) });
             g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(44) });
             return g;
         }

@@ -93,11 +93,7 @@ public sealed class GirisPenceresi : Window
             [UiBuilder.Baslik(baslik, 1), alt is null ? null : UiBuilder.Yazi(alt, true, 13, false, true), ileti, .. ogeler, ayrac,
              UiBuilder.Ipucu($"Programı denemek için örnek verilerle dolu bir firma: {sektor.DemoFirmaAdi}"), demo]);
         yigin.VerticalAlignment = VerticalAlignment.Center;
-        return new ScrollViewer
-        {
-            Content = new Border { Padding = new Thickness(48, 32, 48, 32), Child = yigin },
-            VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
-        };
+        return UiBuilder.Kaydirici(yigin, new Thickness(48, 32, 48, 32));
     }
 
     static PasswordBox SifreKutusu() => AlanCercevesi.Bicimle(new PasswordBox { Padding = new Thickness(6, 4, 6, 4) });

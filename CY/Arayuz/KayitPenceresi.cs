@@ -14,17 +14,19 @@ public sealed class KayitPenceresi : Window
 {
     readonly AnaPencere ana;
     readonly VarlikTanimi v;
+    // The panel may show other records (listings of a product, items of an order), so any change redraws it.
+    readonly Action yenile;
     ScrollViewer? kaydirici;
-    bool yenilenecek;
 
     internal string Varlik { get; }
     internal long Id { get; }
 
-    public KayitPenceresi(AnaPencere ana, string varlik, long id)
+    /// <summary>The window of k, a record of varlik the caller has just read.</summary>
+    public KayitPenceresi(AnaPencere ana, string varlik, Kayit k)
     {
         this.ana = ana;
         Varlik = varlik;
-        Id = id;
+        Id = k.Id;
         v = ana.App.Varlik(varlik);
         Owner = ana;
         Width = 980;
@@ -32,31 +34,27 @@ public sealed class KayitPenceresi : Window
         ShowInTaskbar = false;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         SetResourceReference(BackgroundProperty, "BackgroundBrush");
-        Ciz();
+        yenile = AnaPencere.Ertele(Dispatcher, DispatcherPriority.Background, () =>
+        {
+            if (IsLoaded) Ciz();
+        });
+        Ciz(k);
         KayitIslemleri.Degisti += Degisti;
         Closed += (_, _) => KayitIslemleri.Degisti -= Degisti;
     }
 
     Uygulama App => ana.App;
 
-    static string Tekil(VarlikTanimi v) => v.Tekil is { Length: > 0 } t ? t : v.Baslik;
+    /// <summary>The singular title of an entity, else its plural one.</summary>
+    internal static string Tekil(VarlikTanimi v) => v.Tekil is { Length: > 0 } t ? t : v.Baslik;
 
-    // The panel may show other records (listings of a product, items of an order), so any change redraws it.
-    void Degisti(string varlik, long id)
-    {
-        if (yenilenecek) return;
-        yenilenecek = true;
-        Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() =>
-        {
-            yenilenecek = false;
-            if (IsLoaded) Ciz();
-        }));
-    }
+    void Degisti(string varlik, long id) => yenile();
 
-    void Ciz()
+    /// <summary>Draws the record; kayit is the record when the caller has just read it.</summary>
+    void Ciz(Kayit? kayit = null)
     {
         // Deleted meanwhile (here or elsewhere): the card has nothing left to show.
-        if (App.Bul(Varlik, Id) is not { } k)
+        if ((kayit ?? App.Bul(Varlik, Id)) is not { } k)
         {
             Close();
             return;
@@ -96,14 +94,7 @@ public sealed class KayitPenceresi : Window
         if (AnaPencere.Dene(() => App.Davranis.Detay(Varlik, k, App)) is UIElement ek) govde.Children.Add(UiBuilder.Kart(ek));
         if (v.Kalem is { } kalemAdi && App.Tanim.VarlikBul(kalemAdi) is { } kv) govde.Children.Add(UiBuilder.Kart(Kalemler(kv, k), kv.Baslik));
 
-        var konum = kaydirici?.VerticalOffset ?? 0;
-        kaydirici = new ScrollViewer
-        {
-            Content = new Border { Padding = new Thickness(28, 20, 28, 28), Child = govde },
-            VerticalScrollBarVisibility = ScrollBarVisibility.Auto, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
-        };
-        var sv = kaydirici;
-        if (konum > 0) sv.Loaded += (_, _) => sv.ScrollToVerticalOffset(konum);
+        kaydirici = UiBuilder.Kaydirici(govde, new Thickness(28, 20, 28, 28), kaydirici);
         Content = new DockPanel { Children = { ust, kaydirici } };
     }
 
@@ -122,9 +113,10 @@ public sealed class KayitPenceresi : Window
         var alanlar = (kv.Liste.Count > 0 ? kv.Liste.Select(kv.Alan).OfType<AlanTanimi>() : kv.Kolonlar.Where(a => a.Ad != Varlik + "_id"))
             .Where(a => App.Gorunur(Varlik, a, k)).ToList();
         var satirlar = App.Kalemler(Varlik, Id);
+        var goster = ListeGorunumu.Gosterici(App, kv.Ad);
         return UiBuilder.Tablo(
             alanlar.Select(a => new TabloSutunu(a.Etiket, FormPenceresi.Sayisal(a))),
-            satirlar.Select(s => alanlar.Select(a => (object?)App.Goster(kv.Ad, a.Ad, s[a.Ad]))),
+            satirlar.Select(s => alanlar.Select(a => (object?)goster(a, s[a.Ad]))),
             null, null, "Kalem yok.");
     }
 

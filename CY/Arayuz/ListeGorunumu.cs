@@ -36,7 +36,7 @@ sealed class ListeGorunumu : DockPanel
         sutunlar = (v.Liste.Count > 0 ? v.Liste : v.Alanlar.Keys.Take(6)).Select(a => v.Alan(a)).OfType<AlanTanimi>().ToList();
 
         if (app.Kimlik.Izin(v.Ad, "yaz") && FormPenceresi.Duzenlenebilir(v))
-            Aksiyonlar.Add(UiBuilder.Buton("Yeni " + Formatting.TrKucuk(Tekil(v)), "ana", "ekle",
+            Aksiyonlar.Add(UiBuilder.Buton(FormPenceresi.YeniBasligi(v), "ana", "ekle",
                 () => Gezgin.YeniKayit(v.Ad, filtre)));
 
         // The filter in words, with a way back to the whole list.
@@ -58,11 +58,25 @@ sealed class ListeGorunumu : DockPanel
         Yenile();
     }
 
-    static string Tekil(VarlikTanimi v) => v.Tekil is { Length: > 0 } t ? t : v.Baslik;
+    /// <summary>
+    /// App.Goster for many rows of one entity. A relation's name costs a query and rows repeat the
+    /// same few related records, so each name is read once per drawing.
+    /// </summary>
+    internal static Func<AlanTanimi, object?, string> Gosterici(Uygulama app, string varlik)
+    {
+        var adlar = new Dictionary<(string, string), string>();
+        return (a, d) =>
+        {
+            if (a.Tur != "iliski") return app.Goster(varlik, a.Ad, d);
+            var anahtar = (a.Ad, Cevir.Metin(d));
+            return adlar.TryGetValue(anahtar, out var ad) ? ad : adlar[anahtar] = app.Goster(varlik, a.Ad, d);
+        };
+    }
 
     public void Yenile()
     {
         var metin = (Brush)FindResource("TextBrush");
+        var goster = Gosterici(app, v.Ad);
         var satirlar = app.Listele(v.Ad, kosul).Select(k =>
         {
             var n = sutunlar.Count;
@@ -70,7 +84,7 @@ sealed class ListeGorunumu : DockPanel
             for (var i = 0; i < n; i++)
             {
                 var a = sutunlar[i];
-                hucre[i] = app.Gorunur(v.Ad, a, k) ? app.Goster(v.Ad, a.Ad, k[a.Ad]) : "";
+                hucre[i] = app.Gorunur(v.Ad, a, k) ? goster(a, k[a.Ad]) : "";
                 var renk = a.Renkler?.GetValueOrDefault(k.Metin(a.Ad));
                 zemin[i] = renk is null ? null : Tema.Zemin(renk);
                 yazi[i] = renk is null ? metin : Tema.Renk(renk);
@@ -182,8 +196,7 @@ sealed class ListeGorunumu : DockPanel
         {
             Header = a.Etiket,
             CellTemplate = new DataTemplate { VisualTree = kutu },
-            Width = a.Tur is "metin" or "uzun_metin" or "iliski"
-                ? new DataGridLength(2, DataGridLengthUnitType.Star) : new DataGridLength(1, DataGridLengthUnitType.Star),
+            Width = new DataGridLength(FormPenceresi.Genis(a) ? 2 : 1, DataGridLengthUnitType.Star),
             MinWidth = 70,
         };
     }

@@ -264,6 +264,20 @@ public static class UiBuilder
         return izgara;
     }
 
+    /// <summary>A vertical scroller around padded content; given the one it replaces, it opens where that one was.</summary>
+    internal static ScrollViewer Kaydirici(UIElement icerik, Thickness dolgu, ScrollViewer? onceki = null)
+    {
+        var konum = onceki?.VerticalOffset ?? 0;
+        var sv = new ScrollViewer
+        {
+            Content = new Border { Padding = dolgu, Child = icerik },
+            VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
+            HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
+        };
+        if (konum > 0) sv.Loaded += (_, _) => sv.ScrollToVerticalOffset(konum);
+        return sv;
+    }
+
     /// <summary>Clips an element to a rounded rectangle that follows its size.</summary>
     public static void KoseleriKirp(FrameworkElement e, CornerRadius r)
     {

@@ -47,9 +47,7 @@ public static partial class OrderHelpers
             long rezerve = app.Db.DegerTam("SELECT COALESCE(SUM(k.`adet`),0) FROM `siparis_kalem` k JOIN `siparis` s ON s.`id` = k.`siparis_id` "
                 + $"WHERE k.`urun_id` = ? AND s.`durum` IN ({acik})", [id, .. Acik]);
             app.Db.Guncelle("urun", new Kayit { ["fiziksel_stok"] = fiziksel, ["rezerve_stok"] = rezerve, ["kullanilabilir_stok"] = fiziksel - rezerve }, id);
-            if (maliyetYenile)
-                foreach (var ilan in app.Db.Satirlar("SELECT * FROM `ilan` WHERE `urun_id` = ?", id))
-                    app.Db.Guncelle("ilan", IlanHesap(app, ilan), ilan.Id);
+            if (maliyetYenile) IlanlariHesapla(app, " WHERE `urun_id` = ?", id);
         }
     }
 
@@ -67,13 +65,15 @@ public static partial class OrderHelpers
         => StokYenile(app, [h.Tam("urun_id"), eski?.Tam("urun_id") ?? 0], false);
 
     // Brings a document's automatic movements in line with what it should have. Matching rows are
-    // left alone, so re-saving a received purchase neither rewrites nor re-averages anything.
+    // left alone, so re-saving a received purchase neither rewrites nor re-averages anything, and a
+    // shipped order posts nothing twice. A sale matches on product and quantity alone: it keeps the
+    // cost and time it was posted with. Returns the products of removed movements.
     static List<long> HareketEsitle(Uygulama app, string kaynakTur, long kaynakId, List<Kayit> istenen)
     {
         var mevcut = app.Db.Satirlar("SELECT `urun_id`, `miktar`, `birim_maliyet`, `tarih` FROM `stok_hareket` WHERE `kaynak_tur` = ? AND `kaynak_id` = ? ORDER BY `id`", kaynakTur, kaynakId);
         if (mevcut.Count == istenen.Count && mevcut.Zip(istenen).All(p => p.First.Tam("urun_id") == p.Second.Tam("urun_id")
-                && p.First.Tam("miktar") == p.Second.Tam("miktar") && F(p.First["birim_maliyet"]) == F(p.Second["birim_maliyet"])
-                && Ilk10(p.First["tarih"]) == Ilk10(p.Second["tarih"])))
+                && p.First.Tam("miktar") == p.Second.Tam("miktar") && (kaynakTur == "siparis"
+                    || F(p.First["birim_maliyet"]) == F(p.Second["birim_maliyet"]) && Ilk10(p.First["tarih"]) == Ilk10(p.Second["tarih"]))))
             return [];
         var silinen = HareketSil(app, kaynakTur, kaynakId);
         foreach (var h in istenen)
@@ -203,7 +203,7 @@ public static partial class OrderHelpers
         // The order's shipping and fee shares of the returned part, packaging, return shipping, and
         // the goods themselves when they cannot be sold again (same rows as the return's panel).
         decimal oran = siparisAdet > 0 ? Math.Min(1m, (decimal)adet / siparisAdet) : 0;
-        bool kayip = Varsayilan(i["urun_durumu"], "saglam") != "saglam" || i.Tam("stoga_al") == 0;
+        bool kayip = !StogaDoner(i);
         i["iade_maliyeti"] = Y((F(kalem?["kargo_payi"]) + F(kalem?["hizmet_payi"])) * oran + adet * F(kalem?["paketleme_maliyeti"])
             + F(i["donus_kargo"]) + (kayip ? adet * F(kalem?["birim_maliyet"]) : 0));
     }
@@ -224,6 +224,9 @@ public static partial class OrderHelpers
         SiparisHesapla(app, i.Tam("siparis_id"));
         SiparisIadeDurumu(app, i.Tam("siparis_id"));
     }
+
+    /// <summary>A sound return marked "stoğa al": its units go back on the shelf, so their cost is not lost.</summary>
+    static bool StogaDoner(Kayit iade) => Varsayilan(iade["urun_durumu"], "saglam") == "saglam" && iade.Tam("stoga_al") != 0;
 
     public static Kayit? IadeKalemi(Uygulama app, long siparisId, long urunId)
         => app.Db.Satir("SELECT * FROM `siparis_kalem` WHERE `siparis_id` = ? AND `urun_id` = ? ORDER BY `id` LIMIT 1", siparisId, urunId);
@@ -321,21 +324,12 @@ public static partial class OrderHelpers
         var s = Satir(app, "siparis", siparisId);
         if (s is null) return;
         var r = app.Db.Satir("SELECT COUNT(*) AS n, SUM(`tutar`) AS t FROM `hakedis_kalem` WHERE `siparis_id` = ?", siparisId);
-        if (r?.Tam("n") is null or 0)
-        {
-            if (s.Metin("kar_durumu") == "gerceklesen")
-            {
-                app.Db.Guncelle("siparis", new Kayit { ["kar_durumu"] = "tahmini" }, siparisId);
-                SiparisHesapla(app, siparisId);
-            }
-            app.Db.Guncelle("siparis", new Kayit { ["hakedis_durumu"] = "bekliyor" }, siparisId);
-            return;
-        }
-        string durum = Math.Abs(F(r["t"]) - F(s["beklenen_hakedis"])) > 1 ? "fark_var" : "odendi";
-        app.Db.Guncelle("siparis", new Kayit { ["hakedis_durumu"] = durum }, siparisId);
+        bool yok = r?.Tam("n") is null or 0, tahmineDon = yok && s.Metin("kar_durumu") == "gerceklesen";
+        var yama = new Kayit { ["hakedis_durumu"] = yok ? "bekliyor" : Math.Abs(F(r!["t"]) - F(s["beklenen_hakedis"])) > 1 ? "fark_var" : "odendi" };
+        if (tahmineDon) yama["kar_durumu"] = "tahmini";
+        app.Db.Guncelle("siparis", yama, siparisId);
+        if (tahmineDon) SiparisHesapla(app, siparisId);
     }
-
-    static decimal KdvCarpani(Kayit? magaza, string alan) => 1 + (BosNull(magaza?[alan]) is null ? 20m : F(magaza![alan])) / 100;
 
     /// <summary>
     /// Replaces the matched orders' estimated commission, shipping, service fee and withholding by
@@ -345,7 +339,6 @@ public static partial class OrderHelpers
     public static int HakedisGerceklesenUygula(Uygulama app, long hakedisId)
     {
         var siparisler = app.Db.KolonTam("SELECT DISTINCT `siparis_id` FROM `hakedis_kalem` WHERE `hakedis_id` = ? AND `siparis_id` IS NOT NULL", hakedisId);
-        decimal hizmetKdv = 1 + app.SektorAyarOndalik("hizmet_kdv_orani", 20) / 100;
         var guncellenen = new List<long>();
         foreach (var sid in siparisler)
         {
@@ -361,7 +354,7 @@ public static partial class OrderHelpers
             // Return shipping is charged on kargo lines as well; the order keeps it in iade_gideri.
             if (tur.TryGetValue("kargo", out var kargo))
                 gercek["toplam_kargo"] = Y(-kargo / KdvCarpani(m, "kargo_kdv_orani") - F(s["iade_gideri"]));
-            if (tur.TryGetValue("hizmet_bedeli", out var hizmet)) gercek["toplam_hizmet"] = Y(-hizmet / hizmetKdv);
+            if (tur.TryGetValue("hizmet_bedeli", out var hizmet)) gercek["toplam_hizmet"] = Y(-hizmet / HizmetKdvCarpani(app));
             if (tur.TryGetValue("stopaj", out var stopaj)) gercek["toplam_stopaj"] = Y(-stopaj);
             app.Db.Guncelle("siparis", gercek, sid);
             // The profit engine keeps actual deductions of a "gerceklesen" order and recomputes the rest.
@@ -396,12 +389,10 @@ public static partial class OrderHelpers
         var siparisler = app.Db.Satirlar("SELECT `id`, `durum`, `toplam_brut`, `toplam_reklam` FROM `siparis` WHERE `magaza_id` = ? "
             + "AND `siparis_tarihi` >= ? AND `siparis_tarihi` <= ? ORDER BY `id`", magazaId, gun + " 00:00:00", gun + " 23:59:59");
         var aktif = siparisler.Where(s => s.Metin("durum") != "iptal" && F(s["toplam_brut"]) > 0).ToList();
-        decimal brut = aktif.Sum(s => F(s["toplam_brut"])), kalan = harcama;
+        var paylar = aktif.Zip(Dagit(harcama, [.. aktif.Select(s => F(s["toplam_brut"]))])).ToDictionary(x => x.First.Id, x => x.Second);
         foreach (var s in siparisler)
         {
-            // The last order takes the rounding remainder so the shares add up to the spend.
-            decimal pay = 0;
-            if (aktif.Contains(s)) { pay = s == aktif[^1] ? kalan : Y(harcama * F(s["toplam_brut"]) / brut); kalan -= pay; }
+            decimal pay = paylar.GetValueOrDefault(s.Id);
             if (Math.Abs(pay - F(s["toplam_reklam"])) < 0.005m) continue;
             app.Db.Guncelle("siparis", new Kayit { ["toplam_reklam"] = pay }, s.Id);
             SiparisHesapla(app, s.Id);

@@ -35,14 +35,22 @@ public static partial class OrderHelpers
     /// <summary>The number, or bosken when the value is empty (an empty desi counts as 1, an empty rate as the default).</summary>
     private static decimal Ondalik(object? v, decimal bosken) => BosNull(v) is null ? bosken : F(v);
 
+    /// <summary>1 + a store's VAT rate field in percent (20 when empty); the service fee's rate is a sector setting.</summary>
+    private static decimal KdvCarpani(Kayit? magaza, string alan) => 1 + Ondalik(magaza?[alan], 20) / 100;
+    private static decimal HizmetKdvCarpani(Uygulama app) => 1 + app.SektorAyarOndalik("hizmet_kdv_orani", 20) / 100;
+
+    /// <summary>The product's VAT rate, else the sector default (the setting is read only then).</summary>
+    private static decimal KdvOrani(Uygulama app, Kayit? urun)
+        => BosNull(urun?["kdv_orani"]) is null ? app.SektorAyarOndalik("kdv_varsayilan", 20) : F(urun!["kdv_orani"]);
+
     public static string? BosNull(object? v) => Cevir.Metin(v).Trim() is { Length: > 0 } m ? m : null;
 
     /// <summary>The label of a code; an unknown code shows as itself.</summary>
     public static string Etiket(IReadOnlyDictionary<string, string> sozluk, object? kod)
         => BosNull(kod) is { } k ? sozluk.TryGetValue(k, out var e) ? e : k : "";
 
-    public static string Gun(DateTime t) => t.ToString("yyyy-MM-dd", Inv);
-    public static string TarihSaat(DateTime t) => t.ToString("yyyy-MM-dd HH:mm:ss", Inv);
+    public static string Gun(DateTime t) => Formatting.Gun(t);
+    public static string TarihSaat(DateTime t) => Formatting.TarihSaat(t);
     public static string? Ilk10(object? v) => BosNull(v) is { } m ? m.Length > 10 ? m[..10] : m : null;
     public static string Varsayilan(object? v, string varsayilan) => BosNull(v) ?? varsayilan;
 
@@ -57,30 +65,15 @@ public static partial class OrderHelpers
     /// <summary>Shipped orders: exactly these carry a sale stock movement.</summary>
     public static readonly string[] Sevk = ["kargoya_verildi", "teslim_edildi", "iade"];
 
-    public static readonly IReadOnlyDictionary<string, string> SiparisDurum = new Dictionary<string, string>
-    {
-        ["yeni"] = "Yeni", ["hazirlaniyor"] = "Hazırlanıyor", ["kargoya_verildi"] = "Kargoya verildi",
-        ["teslim_edildi"] = "Teslim edildi", ["iptal"] = "İptal", ["iade"] = "İade",
-    };
-    public static readonly IReadOnlyDictionary<string, string> Pazaryerleri = new Dictionary<string, string>
-    {
-        ["trendyol"] = "Trendyol", ["hepsiburada"] = "Hepsiburada", ["n11"] = "n11", ["pttavm"] = "PttAVM",
-    };
-    public static readonly IReadOnlyDictionary<string, string> KargoFirmalari = new Dictionary<string, string>
-    {
-        ["trendyol_express"] = "Trendyol Express", ["hepsijet"] = "HepsiJET", ["yurtici"] = "Yurtiçi Kargo",
-        ["aras"] = "Aras Kargo", ["mng"] = "MNG Kargo", ["surat"] = "Sürat Kargo", ["ptt"] = "PTT Kargo", ["diger"] = "Diğer",
-    };
-    public static readonly IReadOnlyDictionary<string, string> Kategoriler = new Dictionary<string, string>
-    {
-        ["mutfak"] = "Mutfak", ["ev_tekstili"] = "Ev tekstili", ["elektronik"] = "Elektronik", ["kisisel_bakim"] = "Kişisel bakım",
-    };
-    public static readonly IReadOnlyDictionary<string, string> HakedisTurleri = new Dictionary<string, string>
-    {
-        ["satis"] = "Satış", ["komisyon"] = "Komisyon", ["komisyon_iadesi"] = "Komisyon iadesi", ["kargo"] = "Kargo",
-        ["hizmet_bedeli"] = "Hizmet bedeli", ["stopaj"] = "Stopaj", ["reklam"] = "Reklam", ["ceza"] = "Ceza",
-        ["iade"] = "İade", ["diger"] = "Diğer",
-    };
+    // The labels are the definition's choices of these fields, so a list and its field never drift apart.
+    private static readonly Tanim tanim = Tanim.Oku(typeof(OrderHelpers).Assembly);
+    private static IReadOnlyDictionary<string, string> Secenekler(string varlik, string alan) => tanim.Varliklar[varlik].Alanlar[alan].Secenekler!;
+
+    public static readonly IReadOnlyDictionary<string, string> SiparisDurum = Secenekler("siparis", "durum");
+    public static readonly IReadOnlyDictionary<string, string> Pazaryerleri = Secenekler("magaza", "pazaryeri");
+    public static readonly IReadOnlyDictionary<string, string> KargoFirmalari = Secenekler("magaza", "varsayilan_kargo");
+    public static readonly IReadOnlyDictionary<string, string> Kategoriler = Secenekler("urun", "kategori");
+    public static readonly IReadOnlyDictionary<string, string> HakedisTurleri = Secenekler("hakedis_kalem", "islem_tur");
     #endregion
 
     #region | C. Erişim ve KVKK
@@ -216,7 +209,7 @@ public static partial class OrderHelpers
         {
             Maliyet = F(u?["alis_maliyeti"]), Paketleme = F(u?["paketleme_maliyeti"]), Kargo = kargo ?? 0,
             Hizmet = F(m?["hizmet_bedeli"]), Reklam = F(ilan["reklam_birim"]),
-            Kdv = Ondalik(u?["kdv_orani"], app.SektorAyarOndalik("kdv_varsayilan", 20)),
+            Kdv = KdvOrani(app, u),
             Komisyon = F(ilan["komisyon_orani"]), Marj = F(u?["hedef_marj"]), Fiyat = fiyat > 0 ? fiyat : null,
         }, app.SektorAyarBool("fiyat_99", true));
         var notlar = new List<string?>
@@ -381,8 +374,7 @@ public static partial class OrderHelpers
         // share this order no longer has a right to. A move also redistributes the old day.
         long magaza = s.Tam("magaza_id");
         var gun = Ilk10(s["siparis_tarihi"]);
-        if (gun is not null && (ReklamVar(app, magaza, gun)
-            || app.Db.DegerOndalik("SELECT COALESCE(`toplam_reklam`, 0) FROM `siparis` WHERE `id` = ?", s.Id) != 0))
+        if (gun is not null && (ReklamVar(app, magaza, gun) || F(s["toplam_reklam"]) != 0))
             ReklamDagit(app, magaza, gun);
         if (eski is not null && Ilk10(eski["siparis_tarihi"]) is { } eskiGun
             && (eski.Tam("magaza_id") != magaza || eskiGun != gun) && ReklamVar(app, eski.Tam("magaza_id"), eskiGun))
@@ -398,22 +390,12 @@ public static partial class OrderHelpers
     /// of removed movements.
     /// </summary>
     private static List<long> SatisHareketleri(Uygulama app, Kayit s, List<Kayit> kalemler)
-    {
-        var hedef = Sevk.Contains(s.Metin("durum")) ? kalemler : [];
-        var mevcut = app.Db.Satirlar("SELECT `urun_id`, `miktar` FROM `stok_hareket` WHERE `kaynak_tur` = 'siparis' AND `kaynak_id` = ? ORDER BY `id`", s.Id);
-        if (mevcut.Count == hedef.Count
-            && mevcut.Zip(hedef).All(p => p.First.Tam("urun_id") == p.Second.Tam("urun_id") && p.First.Tam("miktar") == -p.Second.Tam("adet")))
-            return [];
-        var silinen = HareketSil(app, "siparis", s.Id);
-        foreach (var k in hedef)
-            app.Kaydet("stok_hareket", new Kayit
-            {
-                ["urun_id"] = k.Tam("urun_id"), ["tur"] = "satis", ["miktar"] = -k.Tam("adet"), ["birim_maliyet"] = k["birim_maliyet"],
-                ["tarih"] = BosNull(s["kargoya_verilis"]) ?? Formatting.Simdi(), ["kaynak_tur"] = "siparis", ["kaynak_id"] = s.Id,
-                ["kaynak_no"] = s.MetinVeyaNull("siparis_no"), ["aciklama"] = "Sipariş " + s.Metin("siparis_no"),
-            }, secenekler: KaydetSecenek.DenetimsizSecenek);
-        return silinen;
-    }
+        => HareketEsitle(app, "siparis", s.Id, !Sevk.Contains(s.Metin("durum")) ? [] : kalemler.Select(k => new Kayit
+        {
+            ["urun_id"] = k.Tam("urun_id"), ["tur"] = "satis", ["miktar"] = -k.Tam("adet"), ["birim_maliyet"] = k["birim_maliyet"],
+            ["tarih"] = BosNull(s["kargoya_verilis"]) ?? Formatting.Simdi(),
+            ["kaynak_no"] = s.MetinVeyaNull("siparis_no"), ["aciklama"] = "Sipariş " + s.Metin("siparis_no"),
+        }).ToList());
 
     /// <summary>The order's movements go here: the stock-movement delete hook refuses automatic rows.</summary>
     public static void SiparisSilOnce(Uygulama app, Kayit s)
@@ -441,7 +423,7 @@ public static partial class OrderHelpers
         var iadeler = app.Db.Satirlar("SELECT * FROM `iade` WHERE `siparis_id` = ? AND `durum` = 'onaylandi'", siparisId)
             .GroupBy(i => i.Tam("urun_id"))
             .ToDictionary(g => g.Key, g => (Adet: g.Sum(i => F(i["adet"])),
-                Saglam: g.Where(i => Varsayilan(i["urun_durumu"], "saglam") == "saglam" && i.Tam("stoga_al") != 0).Sum(i => F(i["adet"])),
+                Saglam: g.Where(StogaDoner).Sum(i => F(i["adet"])),
                 Kargo: g.Sum(i => F(i["donus_kargo"]))));
 
         var satirlar = new List<(Kayit K, decimal Brut, decimal Net, decimal Kom, decimal Maliyet, decimal IadeBrut, decimal IadeKargo)>();
@@ -457,7 +439,7 @@ public static partial class OrderHelpers
             // A product without a cost leaves the line open, so the cost entered later is taken.
             if (k.Bos("birim_maliyet") && F(u?["alis_maliyeti"]) > 0) k["birim_maliyet"] = F(u!["alis_maliyeti"]);
             if (k.Bos("paketleme_maliyeti") && BosNull(u?["paketleme_maliyeti"]) is not null) k["paketleme_maliyeti"] = F(u!["paketleme_maliyeti"]);
-            if (k.Bos("kdv_orani")) k["kdv_orani"] = Ondalik(u?["kdv_orani"], app.SektorAyarOndalik("kdv_varsayilan", 20));
+            if (k.Bos("kdv_orani")) k["kdv_orani"] = KdvOrani(app, u);
 
             decimal adet = F(k["adet"]), brut = Y(adet * F(k["birim_fiyat"]) - F(k["indirim"]));
             var (rA, rS, rK) = iadeler.GetValueOrDefault(k.Tam("urun_id"));
@@ -503,8 +485,7 @@ public static partial class OrderHelpers
             app.Db.Guncelle("siparis_kalem", x.K, x.K.Id);
         }
 
-        decimal kargoKdv = 1 + Ondalik(m?["kargo_kdv_orani"], 20) / 100;
-        decimal komKdv = 1 + Ondalik(m?["komisyon_kdv_orani"], 20) / 100;
+        decimal kargoKdv = KdvCarpani(m, "kargo_kdv_orani");
         decimal brutToplam = brutlar.Sum();
         app.Db.Guncelle("siparis", new Kayit
         {
@@ -520,8 +501,8 @@ public static partial class OrderHelpers
             ["iade_gideri"] = iadeGideri,
             ["net_kar"] = net - komisyon - kargo - hizmet - reklam - maliyet - iadeGideri,
             // What the marketplace should pay: sales net of refunds, less its deductions with VAT.
-            ["beklenen_hakedis"] = iptal ? 0 : brutToplam - iadeTutari - Y(komisyon * komKdv) - Y(kargo * kargoKdv)
-                - Y(hizmet * (1 + app.SektorAyarOndalik("hizmet_kdv_orani", 20) / 100)) - stopaj - Y(iadeGideri * kargoKdv),
+            ["beklenen_hakedis"] = iptal ? 0 : brutToplam - iadeTutari - Y(komisyon * KdvCarpani(m, "komisyon_kdv_orani")) - Y(kargo * kargoKdv)
+                - Y(hizmet * HizmetKdvCarpani(app)) - stopaj - Y(iadeGideri * kargoKdv),
             ["maliyet_eksik"] = maliyetEksik ? 1 : 0,
         }, siparisId);
     }
@@ -563,23 +544,22 @@ public static partial class OrderHelpers
 
     #region | E. Kargolama süresi, toplama ve paket kontrolü
     /// <summary>"gecikti" past the deadline, "kritik" with 4 hours or less left, else "normal"; "" for closed orders.</summary>
-    public static string KargoSuresi(Kayit siparis)
-    {
-        if (!Acik.Contains(siparis.Metin("durum")) || Cevir.Tarih(siparis["kargolama_son"]) is not { } son) return "";
-        var kalan = son - Saat.Simdi;
-        return kalan < TimeSpan.Zero ? "gecikti" : kalan <= TimeSpan.FromHours(4) ? "kritik" : "normal";
-    }
+    public static string KargoSuresi(Kayit siparis) => KalanSure(siparis) is not { } kalan ? ""
+        : kalan < TimeSpan.Zero ? "gecikti" : kalan <= TimeSpan.FromHours(4) ? "kritik" : "normal";
 
     /// <summary>"3 sa 20 dk kaldı" / "1 gün 2 sa gecikti"; "" for closed orders.</summary>
     public static string KalanSureMetni(Kayit siparis)
     {
-        if (!Acik.Contains(siparis.Metin("durum")) || Cevir.Tarih(siparis["kargolama_son"]) is not { } son) return "";
-        var kalan = son - Saat.Simdi;
+        if (KalanSure(siparis) is not { } kalan) return "";
         var a = kalan.Duration();
         var metin = a.TotalDays >= 1 ? $"{(int)a.TotalDays} gün {a.Hours} sa"
             : a.TotalHours >= 1 ? $"{(int)a.TotalHours} sa {a.Minutes} dk" : $"{Math.Max(1, a.Minutes)} dk";
         return metin + (kalan < TimeSpan.Zero ? " gecikti" : " kaldı");
     }
+
+    /// <summary>Time left to the shipping deadline (negative when late); null for closed orders or no deadline.</summary>
+    private static TimeSpan? KalanSure(Kayit siparis)
+        => Acik.Contains(siparis.Metin("durum")) && Cevir.Tarih(siparis["kargolama_son"]) is { } son ? son - Saat.Simdi : null;
 
     /// <summary>"2× Termos, 1× Önlük +2": at most enFazla lines, then the count of the rest.</summary>
     public static string KalemOzeti(Uygulama app, long siparisId, int enFazla)

@@ -90,19 +90,27 @@ public static partial class OrderHelpers
     static string HareketZamani(object? gun) => Ilk10(gun) is { } g && g != Formatting.Bugun() ? g + " 00:00:00" : Formatting.Simdi();
 
     // Weighted average cost: q units received at landed cost c on top of S units at cost a give
-    // (S·a + q·c)/(S + q); taking a receipt back solves the same equation for a. S is the stock
-    // without this purchase (negative counts as 0); stock of unknown cost does not dilute.
+    // (S·a + q·c)/(S + q). S is the stock without this purchase (negative counts as 0); stock of
+    // unknown cost does not dilute. Taking a receipt back (its movements already deleted) leaves
+    // the weighted average of the inbound costed movements that remain, whatever was sold since.
     static void OrtalamaMaliyet(Uygulama app, List<Kayit> hareketler, long alisId, bool geriAl)
     {
         foreach (var g in hareketler.GroupBy(h => h.Tam("urun_id")))
         {
             decimal q = g.Sum(h => F(h["miktar"])), tutar = g.Sum(h => F(h["miktar"]) * F(h["birim_maliyet"]));
             if (q <= 0) continue;
-            decimal a = app.Db.DegerOndalik("SELECT `alis_maliyeti` FROM `urun` WHERE `id` = ?", g.Key);
-            decimal s = a <= 0 ? 0 : Math.Max(0, app.Db.DegerOndalik("SELECT COALESCE(SUM(`miktar`),0) FROM `stok_hareket` "
-                + "WHERE `urun_id` = ? AND NOT (COALESCE(`kaynak_tur`,'') = 'alis' AND `kaynak_id` = ?)", g.Key, alisId));
-            decimal? yeni = !geriAl ? (s * a + tutar) / (s + q) : s > 0 ? (a * (s + q) - tutar) / s : null;
-            if (yeni > 0) app.Db.Guncelle("urun", new Kayit { ["alis_maliyeti"] = Y(yeni.Value) }, g.Key);
+            decimal yeni;
+            if (geriAl)
+                yeni = app.Db.DegerOndalik("SELECT SUM(`miktar` * `birim_maliyet`) / SUM(`miktar`) FROM `stok_hareket` "
+                    + "WHERE `urun_id` = ? AND `miktar` > 0 AND `birim_maliyet` > 0", g.Key);
+            else
+            {
+                decimal a = app.Db.DegerOndalik("SELECT `alis_maliyeti` FROM `urun` WHERE `id` = ?", g.Key);
+                decimal s = a <= 0 ? 0 : Math.Max(0, app.Db.DegerOndalik("SELECT COALESCE(SUM(`miktar`),0) FROM `stok_hareket` "
+                    + "WHERE `urun_id` = ? AND NOT (COALESCE(`kaynak_tur`,'') = 'alis' AND `kaynak_id` = ?)", g.Key, alisId));
+                yeni = (s * a + tutar) / (s + q);
+            }
+            if (yeni > 0) app.Db.Guncelle("urun", new Kayit { ["alis_maliyeti"] = Y(yeni) }, g.Key);
         }
     }
 
@@ -185,7 +193,7 @@ public static partial class OrderHelpers
         if (eski == null && i.Bos("iade_no")) i["iade_no"] = BelgeNo(app, "iade", "IA");
         var kalem = IadeKalemi(app, i.Tam("siparis_id"), i.Tam("urun_id"));
         long siparisAdet = kalem?.Tam("adet") ?? 0, adet = i.Tam("adet");
-        // Returns of one order line may not add up to more than was ordered; rejected ones don't count.
+        // Returns of a product may not add up to more than the order holds; rejected ones don't count.
         if (i.Metin("durum") != "reddedildi")
         {
             long diger = app.Db.DegerTam("SELECT COALESCE(SUM(`adet`),0) FROM `iade` WHERE `siparis_id` = ? AND `urun_id` = ? "
@@ -228,8 +236,11 @@ public static partial class OrderHelpers
     /// <summary>A sound return marked "stoğa al": its units go back on the shelf, so their cost is not lost.</summary>
     static bool StogaDoner(Kayit iade) => Varsayilan(iade["urun_durumu"], "saglam") == "saglam" && iade.Tam("stoga_al") != 0;
 
+    /// <summary>The order's lines of the product taken together: quantity and shares summed, unit cost and packaging per unit.</summary>
     public static Kayit? IadeKalemi(Uygulama app, long siparisId, long urunId)
-        => app.Db.Satir("SELECT * FROM `siparis_kalem` WHERE `siparis_id` = ? AND `urun_id` = ? ORDER BY `id` LIMIT 1", siparisId, urunId);
+        => app.Db.Satir("SELECT SUM(`adet`) AS `adet`, SUM(`kargo_payi`) AS `kargo_payi`, SUM(`hizmet_payi`) AS `hizmet_payi`, "
+            + "SUM(`adet` * `birim_maliyet`) / SUM(`adet`) AS `birim_maliyet`, SUM(`adet` * `paketleme_maliyeti`) / SUM(`adet`) AS `paketleme_maliyeti` "
+            + "FROM `siparis_kalem` WHERE `siparis_id` = ? AND `urun_id` = ? GROUP BY `urun_id`", siparisId, urunId);
 
     /// <summary>Returned / sold units over the last 90 days, in percent; null when nothing sold.</summary>
     public static decimal? IadeOrani(Uygulama app, long urunId)
@@ -250,7 +261,10 @@ public static partial class OrderHelpers
     /// <summary>The buyer's number on the invoice; buyers without one are e-Arşiv "11111111111".</summary>
     public static string AliciNo(string? tcknVkn) => Rakamlar(tcknVkn) is { Length: 10 or 11 } no ? no : "11111111111";
 
-    /// <summary>A draft invoice of the order, one line per order line at VAT-excluded prices.</summary>
+    /// <summary>
+    /// A draft invoice of the order, one line per order line at VAT-excluded prices; its type comes
+    /// from FaturaOnce, its amounts and totals from the definition's formulas.
+    /// </summary>
     public static long FaturaTaslakOlustur(Uygulama app, long siparisId)
     {
         var s = Satir(app, "siparis", siparisId) ?? throw new Hata("Sipariş bulunamadı.");
@@ -258,28 +272,27 @@ public static partial class OrderHelpers
         foreach (var k in app.Kalemler("siparis", siparisId))
         {
             decimal adet = k.Tam("adet"), kdv = F(k["kdv_orani"]);
-            decimal brut = Y(adet * F(k["birim_fiyat"]) - F(k["indirim"])), tutar = Y(brut / (1 + kdv / 100));
+            decimal tutar = Y(Y(adet * F(k["birim_fiyat"]) - F(k["indirim"])) / (1 + kdv / 100));
             kalemler.Add(new Kayit
             {
                 ["aciklama"] = Satir(app, "urun", k.Tam("urun_id"))?.Metin("ad") ?? "", ["miktar"] = adet,
-                ["birim_fiyat"] = adet > 0 ? Y(tutar / adet) : tutar, ["kdv_orani"] = kdv, ["kdv_tutari"] = brut - tutar, ["tutar"] = tutar,
+                ["birim_fiyat"] = adet > 0 ? Y(tutar / adet) : tutar, ["kdv_orani"] = kdv,
             });
         }
         static string Birlestir(string ayrac, params string[] parcalar) => string.Join(ayrac, parcalar.Where(p => p.Length > 0));
-        decimal matrah = kalemler.Sum(k => F(k["tutar"])), kdvTutari = kalemler.Sum(k => F(k["kdv_tutari"]));
         bool kurumsal = s.Metin("fatura_tipi") == "kurumsal" && !s.Bos("sirket_unvani");
         return app.Kaydet("fatura", new Kayit
         {
-            ["siparis_id"] = siparisId, ["tur"] = FaturaTuru(s.MetinVeyaNull("tckn_vkn")), ["durum"] = "taslak", ["fatura_tarihi"] = Formatting.Bugun(),
+            ["siparis_id"] = siparisId, ["durum"] = "taslak", ["fatura_tarihi"] = Formatting.Bugun(),
             ["alici_unvan"] = kurumsal ? s.Metin("sirket_unvani") : s.Metin("musteri_adi"), ["tckn_vkn"] = BosNull(s["tckn_vkn"]),
             ["vergi_dairesi"] = BosNull(s["vergi_dairesi"]), ["eposta"] = BosNull(s["eposta"]),
             ["adres"] = Birlestir(" ", s.Metin("adres"), Birlestir("/", s.Metin("ilce"), s.Metin("il"))),
-            ["matrah"] = matrah, ["kdv_tutari"] = kdvTutari, ["genel_toplam"] = matrah + kdvTutari,
         }, kalemler: kalemler, secenekler: KaydetSecenek.SessizSecenek);
     }
 
     public static void FaturaOnce(Uygulama app, Kayit f, Kayit? eski)
     {
+        if (f.Bos("tur")) f["tur"] = FaturaTuru(f.MetinVeyaNull("tckn_vkn"));
         // The real invoice is issued by the integrator; "kesildi" needs its number or ETTN.
         if (f.Metin("durum") == "kesildi" && f.Bos("ettn") && f.Bos("resmi_no"))
             throw new Hata("Fatura \"kesildi\" yapılmadan önce entegratördeki fatura numarasını ya da ETTN'yi girin.");
@@ -380,14 +393,14 @@ public static partial class OrderHelpers
     /// <summary>
     /// Spreads the store's ad spend of one day over that day's orders by gross amount; the profit
     /// engine shares each order's part over its lines. With no sale that day the spend stays
-    /// undistributed.
+    /// undistributed. haric is an order being deleted: it takes no part.
     /// </summary>
-    public static void ReklamDagit(Uygulama app, long magazaId, string tarih)
+    public static void ReklamDagit(Uygulama app, long magazaId, string tarih, long haric = 0)
     {
         if (magazaId <= 0 || Ilk10(tarih) is not { } gun) return;
         decimal harcama = app.Db.DegerOndalik("SELECT COALESCE(SUM(`harcama`),0) FROM `reklam` WHERE `magaza_id` = ? AND `tarih` = ?", magazaId, gun);
         var siparisler = app.Db.Satirlar("SELECT `id`, `durum`, `toplam_brut`, `toplam_reklam` FROM `siparis` WHERE `magaza_id` = ? "
-            + "AND `siparis_tarihi` >= ? AND `siparis_tarihi` <= ? ORDER BY `id`", magazaId, gun + " 00:00:00", gun + " 23:59:59");
+            + "AND `siparis_tarihi` >= ? AND `siparis_tarihi` <= ? AND `id` <> ? ORDER BY `id`", magazaId, gun + " 00:00:00", gun + " 23:59:59", haric);
         var aktif = siparisler.Where(s => s.Metin("durum") != "iptal" && F(s["toplam_brut"]) > 0).ToList();
         var paylar = aktif.Zip(Dagit(harcama, [.. aktif.Select(s => F(s["toplam_brut"]))])).ToDictionary(x => x.First.Id, x => x.Second);
         foreach (var s in siparisler)

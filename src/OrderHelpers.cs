@@ -347,6 +347,7 @@ public static partial class OrderHelpers
         if (eski?.Metin("durum") == "iptal" && durum != "iptal")
             throw new Hata("İptal edilen sipariş yeniden açılamaz.");
         var m = Satir(app, "magaza", s.Tam("magaza_id"));
+        if (s.Bos("kargo_firmasi")) s["kargo_firmasi"] = m?["varsayilan_kargo"];
         // Shipping deadline = order time + the store's shipping window (24 hours when unset).
         if (Cevir.Tarih(s["siparis_tarihi"]) is { } t)
             s["kargolama_son"] = TarihSaat(t.AddHours((double)Ondalik(m?["kargolama_suresi_saat"], 24)));
@@ -397,10 +398,16 @@ public static partial class OrderHelpers
             ["kaynak_no"] = s.MetinVeyaNull("siparis_no"), ["aciklama"] = "Sipariş " + s.Metin("siparis_no"),
         }).ToList());
 
-    /// <summary>The order's movements go here: the stock-movement delete hook refuses automatic rows.</summary>
+    /// <summary>
+    /// The order's movements go here: the stock-movement delete hook refuses automatic rows. Its
+    /// day's ad spend goes to the orders that remain.
+    /// </summary>
     public static void SiparisSilOnce(Uygulama app, Kayit s)
-        => OncekiUrunler("siparis_sil#" + s.Id,
+    {
+        OncekiUrunler("siparis_sil#" + s.Id,
             [.. app.Db.KolonTam("SELECT `urun_id` FROM `siparis_kalem` WHERE `siparis_id` = ?", s.Id), .. HareketSil(app, "siparis", s.Id)]);
+        if (F(s["toplam_reklam"]) != 0) ReklamDagit(app, s.Tam("magaza_id"), s.Metin("siparis_tarihi"), s.Id);
+    }
     #endregion
 
     #region | E. Sipariş kârı

@@ -103,6 +103,11 @@ public sealed class AlanTanimi
     public string? Gorunurluk { get; init; }
     /// <summary>Default for new records (number, text or bool).</summary>
     public JsonElement? Varsayilan { get; init; }
+    /// <summary>
+    /// A field the definition computes: SQL over the row as written, stored on every save (the
+    /// child rows' first, so the record's can sum them). Naming the field itself keeps a value.
+    /// </summary>
+    public string? Formul { get; init; }
 
     /// <summary>The SQLite column type: money, rates and decimals REAL, whole numbers INTEGER, the rest TEXT.</summary>
     public string SqlTuru => Tur switch

@@ -105,7 +105,8 @@ public sealed class Uygulama : IDisposable
     /// <summary>
     /// Inserts (id null) or updates a record through the whole pipeline, in one transaction:
     /// permission, merge onto the stored row, defaults, normalising, KaydetOnce hooks, validation,
-    /// write, child rows (when kalemler is given, the set is replaced), KaydetSonra hooks, log.
+    /// write, child rows (when kalemler is given, the set is replaced), formula fields, KaydetSonra
+    /// hooks, log.
     /// </summary>
     public long Kaydet(string varlik, Kayit kayit, long? id = null, IEnumerable<Kayit>? kalemler = null,
         KaydetSecenek? secenekler = null)
@@ -154,6 +155,8 @@ public sealed class Uygulama : IDisposable
             }
 
             if (satirlar is not null) KalemleriYaz(varlik, kalemAdi!, kayitId, satirlar);
+            if (kv is not null) Formuller(kv, varlik + "_id", kayitId);
+            Formuller(v, "id", kayitId);
             yeni["id"] = kayitId;
             foreach (var kanca in Davranis.KaydetSonraKancalari(varlik)) kanca(yeni, eski, this, kancaKalemleri);
             KayitEkle(eski is null ? "ekle" : "guncelle", varlik, kayitId, GorunumAdi(varlik, yeni));
@@ -189,6 +192,14 @@ public sealed class Uygulama : IDisposable
         }
         foreach (var silinecek in mevcut.Except(kalan))
             Db.Calistir($"DELETE FROM {Database.Ad(kalemAdi)} WHERE `id` = ?", silinecek);
+    }
+
+    /// <summary>Stores the definition's formula fields of the rows whose key column is id; each formula sees the row as written.</summary>
+    void Formuller(VarlikTanimi v, string anahtar, long id)
+    {
+        var atamalar = v.Kolonlar.Where(a => a.Formul is not null).Select(a => $"{Database.Ad(a.Ad)} = ({a.Formul})").ToList();
+        if (atamalar.Count > 0)
+            Db.Calistir($"UPDATE {Database.Ad(v.Ad)} SET {string.Join(", ", atamalar)} WHERE {Database.Ad(anahtar)} = ?", id);
     }
 
     /// <summary>Registered defaults, then the definition's; each only where the key is absent.</summary>

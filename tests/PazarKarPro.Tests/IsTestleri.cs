@@ -134,6 +134,9 @@ public class IsTestleri
             Assert.Equal(D(s["toplam_net_satis"]) - D(s["toplam_komisyon"]) - D(s["toplam_kargo"]) - D(s["toplam_hizmet"])
                 - D(s["toplam_reklam"]) - maliyet - D(s["iade_gideri"]), D(s["net_kar"]), 2);
         }
+        // Every order has a carrier, so the desi audit prices its packages; expenses carry their VAT.
+        Assert.All(siparisler, s => Assert.False(s.Bos("kargo_firmasi"), s.Metin("siparis_no")));
+        Assert.True(app.Topla("gider", "kdv_tutari") > 0);
         // Stock is the sum of the movements; open orders reserve.
         foreach (var u in app.Listele("urun"))
         {

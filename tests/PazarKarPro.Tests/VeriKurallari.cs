@@ -27,6 +27,22 @@ public class VeriKurallari
     };
 
     static long Say(Uygulama app, string sql, params object?[] p) => app.Db.DegerTam(sql, p);
+
+    // An order of the store with one line per (product, quantity, unit price), VAT 20.
+    static long Siparis(Uygulama app, long magaza, string durum, Kayit? ek, params (long Urun, int Adet, decimal Fiyat)[] kalemler)
+    {
+        var k = ek?.Kopya() ?? new Kayit();
+        k["siparis_no"] = "S-" + Guid.NewGuid().ToString("N")[..8];
+        k["magaza_id"] = magaza;
+        k.TryAdd("siparis_tarihi", "2025-03-01 10:00:00");
+        k["durum"] = durum;
+        return app.Kaydet("siparis", k, kalemler: kalemler.Select(x => new Kayit
+        {
+            ["urun_id"] = x.Urun, ["adet"] = x.Adet, ["birim_fiyat"] = x.Fiyat, ["kdv_orani"] = 20,
+        }).ToList(), secenekler: Sessiz);
+    }
+
+    static decimal D(object? v) => Cevir.Ondalik(v);
     #endregion
 
     #region | Kaydet pipeline
@@ -206,6 +222,116 @@ public class VeriKurallari
         Assert.Equal(0, app.Say("stok_hareket"));
         Assert.Equal(0, Say(app, "SELECT COUNT(*) FROM `alis_kalem` WHERE `alis_id` = ?", a));
         Assert.Equal(0, Stok());
+    }
+    #endregion
+
+    #region | Business rules the jobs rest on (OrderHelpers and the definition's formulas)
+    [Fact]
+    public void Siparis_KargoFirmasiVerilmezseMagazaninVarsayilani()
+    {
+        using var f = new Firma();
+        var app = f.App;
+        var m = app.Kaydet("magaza", new Kayit { ["magaza_adi"] = "A", ["pazaryeri"] = "pttavm", ["varsayilan_kargo"] = "ptt" }, secenekler: Sessiz);
+        var u = Urun(app, "U1");
+
+        Assert.Equal("ptt", app.Bul("siparis", Siparis(app, m, "yeni", null, (u, 1, 100)))!.Metin("kargo_firmasi"));
+        Assert.Equal("aras", app.Bul("siparis", Siparis(app, m, "yeni", new Kayit { ["kargo_firmasi"] = "aras" }, (u, 1, 100)))!.Metin("kargo_firmasi"));
+    }
+
+    [Fact]
+    public void Siparis_SilinenSiparisinReklamPayiKalanlaraDagitilir()
+    {
+        using var f = new Firma();
+        var app = f.App;
+        var m = Magaza(app, "A");
+        var u = Urun(app, "U1");
+        var s1 = Siparis(app, m, "yeni", null, (u, 1, 100));
+        var s2 = Siparis(app, m, "yeni", null, (u, 1, 300));
+        var r = app.Kaydet("reklam", new Kayit { ["tarih"] = "2025-03-01", ["magaza_id"] = m, ["kampanya_adi"] = "K", ["harcama"] = 100 }, secenekler: Sessiz);
+        Assert.Equal((25m, 75m), (D(app.Bul("siparis", s1)!["toplam_reklam"]), D(app.Bul("siparis", s2)!["toplam_reklam"])));
+
+        app.Sil("siparis", s1);
+        Assert.Equal(100m, D(app.Bul("siparis", s2)!["toplam_reklam"]));
+        Assert.Equal(100m, D(app.Bul("reklam", r)!["dagitilan"]));
+
+        // The last order of the day gone, nothing is distributed.
+        app.Sil("siparis", s2);
+        Assert.Equal(0m, D(app.Bul("reklam", r)!["dagitilan"]));
+    }
+
+    [Fact]
+    public void Alis_GeriAlinincaMaliyetKalanGirislerinOrtalamasi()
+    {
+        using var f = new Firma();
+        var app = f.App;
+        var u = Urun(app, "U1");
+        app.Kaydet("urun", new Kayit { ["alis_maliyeti"] = 100 }, u, secenekler: Sessiz);
+        app.Kaydet("stok_hareket", new Kayit { ["urun_id"] = u, ["tur"] = "acilis", ["miktar"] = 10, ["birim_maliyet"] = 100 }, secenekler: Sessiz);
+        var a = app.Kaydet("alis", new Kayit { ["tedarikci_id"] = Tedarikci(app), ["tarih"] = "2025-03-01", ["durum"] = "teslim_alindi" },
+            kalemler: [Kalem(u, 10, 132)], secenekler: Sessiz);
+        decimal Maliyet() => D(app.Bul("urun", u)!["alis_maliyeti"]);
+        Assert.Equal(116m, Maliyet());
+
+        // Five sold since: the stock of today no longer tells what the receipt was averaged with.
+        Siparis(app, Magaza(app, "A"), "kargoya_verildi", null, (u, 5, 300));
+        app.Kaydet("alis", new Kayit { ["durum"] = "iptal" }, a, secenekler: Sessiz);
+        Assert.Equal(100m, Maliyet());
+        Assert.Equal(5, app.Bul("urun", u)!.Tam("fiziksel_stok"));
+    }
+
+    [Fact]
+    public void Iade_UrununSiparistekiTumSatirlariSayilir()
+    {
+        using var f = new Firma();
+        var app = f.App;
+        var u = Urun(app, "U1");
+        var s = Siparis(app, Magaza(app, "A"), "teslim_edildi", null, (u, 1, 100), (u, 1, 100));
+        Kayit Iade(int adet) => new()
+        {
+            ["siparis_id"] = s, ["urun_id"] = u, ["adet"] = adet, ["neden"] = "kusurlu", ["talep_tarihi"] = "2025-03-05",
+        };
+
+        var hata = Assert.Throws<Hata>(() => app.Kaydet("iade", Iade(3), secenekler: Sessiz));
+        Assert.Contains("siparişte 2", hata.Message);
+        app.Kaydet("iade", Iade(2), secenekler: Sessiz);
+        Assert.Equal(1, app.Say("iade"));
+    }
+
+    [Fact]
+    public void Fatura_TurVeTutarlarKalemlerdenIzlenir_KesilinceDonar()
+    {
+        using var f = new Firma();
+        var app = f.App;
+        Kayit Satir(int miktar, long id = 0) => new() { ["id"] = id, ["aciklama"] = "Termos", ["miktar"] = miktar, ["birim_fiyat"] = 50, ["kdv_orani"] = 20 };
+        decimal[] Toplamlar(long id) => app.Bul("fatura", id) is { } k ? [D(k["matrah"]), D(k["kdv_tutari"]), D(k["genel_toplam"])] : [];
+
+        // Saved as the form saves it: no type, no amounts.
+        var id = app.Kaydet("fatura", new Kayit { ["siparis_id"] = 1, ["tckn_vkn"] = "1234567890" }, kalemler: [Satir(2)], secenekler: Sessiz);
+        Assert.Equal("e_fatura", app.Bul("fatura", id)!.Metin("tur"));
+        Assert.Equal([100m, 20m, 120m], Toplamlar(id));
+        var satir = app.Kalemler("fatura", id).Single();
+        Assert.Equal((100m, 20m), (D(satir["tutar"]), D(satir["kdv_tutari"])));
+
+        app.Kaydet("fatura", new Kayit(), id, kalemler: [Satir(1, satir.Id)], secenekler: Sessiz);
+        Assert.Equal([50m, 10m, 60m], Toplamlar(id));
+
+        // Once issued, the amounts stay as they were issued.
+        app.Kaydet("fatura", new Kayit { ["durum"] = "kesildi", ["resmi_no"] = "GIB2025000000001" }, id, secenekler: Sessiz);
+        app.Kaydet("fatura", new Kayit(), id, kalemler: [Satir(3, satir.Id)], secenekler: Sessiz);
+        Assert.Equal([50m, 10m, 60m], Toplamlar(id));
+        Assert.Equal(50m, D(app.Kalemler("fatura", id).Single()["tutar"]));
+    }
+
+    [Fact]
+    public void Gider_KdvTutariOrandanHesaplanir_GirilenKorunur()
+    {
+        using var f = new Firma();
+        var app = f.App;
+        decimal? Kdv(Kayit k) => app.Bul("gider", app.Kaydet("gider", k, secenekler: Sessiz))!["kdv_tutari"] is { } d ? D(d) : null;
+
+        Assert.Equal(200m, Kdv(new Kayit { ["tarih"] = "2025-03-01", ["tutar"] = 1000, ["kdv_orani"] = 20 }));
+        Assert.Equal(150m, Kdv(new Kayit { ["tarih"] = "2025-03-01", ["tutar"] = 1000, ["kdv_orani"] = 20, ["kdv_tutari"] = 150 }));
+        Assert.Null(Kdv(new Kayit { ["tarih"] = "2025-03-01", ["tutar"] = 1000 }));
     }
     #endregion
 

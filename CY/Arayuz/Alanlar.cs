@@ -123,9 +123,11 @@ public sealed class TarihAlani : UserControl
 public sealed class SayiAlani : UserControl
 {
     readonly TextBox kutu;
+    readonly int ondalik;
 
     public SayiAlani(string etiket, decimal? deger, int ondalik, string? birim)
     {
+        this.ondalik = ondalik;
         kutu = AlanCercevesi.Bicimle(new TextBox
         {
             Text = deger is { } d ? Formatting.SayiKisa(d, ondalik) : "",
@@ -148,8 +150,8 @@ public sealed class SayiAlani : UserControl
         Content = AlanCercevesi.Olustur(etiket, girdi);
     }
 
-    /// <summary>The number typed, or null when the box is empty or holds no number.</summary>
-    public decimal? Deger => Formatting.SayiCoz(kutu.Text);
+    /// <summary>The number typed, to the box's decimals; null when the box is empty or holds no number.</summary>
+    public decimal? Deger => Formatting.SayiCoz(kutu.Text, ondalik);
 }
 
 /// <summary>A check box with its label.</summary>

@@ -14,6 +14,9 @@ public sealed class AnaPencere : Window
 {
     internal Uygulama App { get; }
 
+    /// <summary>Closed by "Oturumu kapat": the start shows the sign-in of the same company again.</summary>
+    internal bool OturumKapandi { get; private set; }
+
     readonly Border govde = new();
     readonly Yigin bildirimler = new(8);
     // Bumped on every navigation, so a redraw queued for a view that was left is dropped.
@@ -84,14 +87,16 @@ public sealed class AnaPencere : Window
         menu.Items.Add(Oge("Pano", null, PanoAc));
         foreach (var v in App.Tanim.Varliklar.Values)
             if (v.Menu is { } grup && App.Kimlik.Izin(v.Ad, "oku")) Ekle(grup, v.Baslik, null, () => ListeAc(v.Ad, []));
-        foreach (var s in App.Tanim.Sayfalar) Ekle(s.Menu ?? "Araçlar", s.Baslik, null, () => SayfaAc(s.Anahtar, null, false));
-        foreach (var r in App.Tanim.Raporlar) Ekle(r.Menu ?? "Raporlar", r.Baslik, null, () => SayfaAc(r.Anahtar, null, true));
-        // Settings and the log are the company's, so only its administrator changes and reads them.
+        foreach (var s in App.Tanim.Sayfalar.Where(App.Kimlik.Izin)) Ekle(s.Menu ?? "Araçlar", s.Baslik, null, () => SayfaAc(s.Anahtar, null, false));
+        foreach (var r in App.Tanim.Raporlar.Where(App.Kimlik.Izin)) Ekle(r.Menu ?? "Raporlar", r.Baslik, null, () => SayfaAc(r.Anahtar, null, true));
+        // Settings, the log and the users are the company's, so only its administrator changes and reads them.
         if (App.Kimlik.Yonetici)
         {
             Ekle("Ayarlar", "Program ayarları", "katman", AyarlarAc);
             Ekle("Yönetim", "İşlem Geçmişi", "saat", GecmisAc);
+            Ekle("Yönetim", "Kullanıcılar", null, KullanicilarAc);
         }
+        menu.Items.Add(Oge("Oturumu kapat", null, OturumuKapat));
         return menu;
     }
     #endregion
@@ -189,7 +194,13 @@ public sealed class AnaPencere : Window
             App.Bildir("hata", $"\"{ad}\" {(rapor ? "raporu" : "sayfası")} tanımlı değil.");
             return;
         }
-        var baslik = (rapor ? App.Tanim.Raporlar : App.Tanim.Sayfalar).FirstOrDefault(s => s.Anahtar == ad)?.Baslik ?? ad;
+        var tanim = (rapor ? App.Tanim.Raporlar : App.Tanim.Sayfalar).FirstOrDefault(s => s.Anahtar == ad);
+        if (tanim is not null && !App.Kimlik.Izin(tanim))
+        {
+            App.Bildir("uyari", $"\"{tanim.Baslik}\" {(rapor ? "raporunu" : "sayfasını")} açma yetkiniz yok.");
+            return;
+        }
+        var baslik = tanim?.Baslik ?? ad;
         int benim = 0;
         SayfaBaglami? b = null;
         void Ciz()
@@ -206,7 +217,8 @@ public sealed class AnaPencere : Window
         {
             if (surum == benim) Ciz();
         }), varlik, id);
-        Git(Ciz, _ => false);
+        // A page may show any records, so any change redraws it with its parameters as they are.
+        Git(Ciz, _ => true);
         benim = surum;
     }
 
@@ -289,6 +301,52 @@ public sealed class AnaPencere : Window
             }, "Henüz işlem yok.");
         Goster("İşlem Geçmişi", $"En yeni {Sinir} işlem", UiBuilder.Kart(tablo), null);
     }, _ => true);
+
+    /// <summary>The company's users, and a new one with a role of the definition.</summary>
+    void KullanicilarAc() => Git(() =>
+    {
+        var satirlar = App.Db.Satirlar("SELECT `ad_soyad`, `eposta`, `rol` FROM `kullanici` ORDER BY `ad_soyad`");
+        var tablo = UiBuilder.Tablo([new TabloSutunu("Ad soyad"), new TabloSutunu("E-posta"), new TabloSutunu("Rol")],
+            satirlar.Select(k => new object?[]
+            {
+                k.Metin("ad_soyad"), k.Metin("eposta"), App.Tanim.Roller.GetValueOrDefault(k.Metin("rol"))?.Baslik ?? k.Metin("rol"),
+            }), null, null, "Henüz kullanıcı yok.");
+        var ad = UiBuilder.Metin("Ad soyad", null);
+        var eposta = UiBuilder.Metin("E-posta", null, "ornek@firma.com");
+        var sifre = GirisPenceresi.SifreKutusu();
+        var rol = UiBuilder.Secim("Rol", App.Tanim.Roller.Select(r => new SecimOgesi(r.Key, r.Value.Baslik)), null, "Seçin…");
+        var ekle = UiBuilder.Buton("Kullanıcıyı ekle", "ana", "ekle", () =>
+        {
+            var sorun = string.IsNullOrWhiteSpace(ad.Deger) ? "Ad soyad boş bırakılamaz."
+                : !Alan.EpostaGecerli(eposta.Deger) ? "Geçerli bir e-posta adresi yazın."
+                : sifre.Password.Length == 0 ? "Bir şifre belirleyin."
+                : rol.SeciliDeger is null ? "Bir rol seçin." : null;
+            try
+            {
+                if (sorun is not null) throw new Hata(sorun);
+                var id = App.KullaniciOlustur(ad.Deger, eposta.Deger, sifre.Password, rol.SeciliDeger!);
+                App.KayitEkle("ekle", "kullanici", id, $"{ad.Deger.Trim()} kullanıcısı eklendi ({App.Tanim.Roller[rol.SeciliDeger!].Baslik}).");
+            }
+            catch (Hata h)
+            {
+                App.Bildir("hata", h.Message);
+                return;
+            }
+            App.Bildir("basari", "Kullanıcı eklendi.");
+            yenile();
+        });
+        ekle.HorizontalAlignment = HorizontalAlignment.Left;
+        var form = UiBuilder.Dikey(14, UiBuilder.Form((ad, AlanGenisligi.Yarim), (eposta, AlanGenisligi.Yarim),
+            (AlanCercevesi.Olustur("Şifre", sifre), AlanGenisligi.Yarim), (rol, AlanGenisligi.Yarim)), ekle);
+        Goster("Kullanıcılar", App.Ayar("firma_adi"), UiBuilder.Dikey(16, UiBuilder.Kart(tablo), UiBuilder.Kart(form, "Yeni kullanıcı")), null);
+    }, _ => false);
+
+    /// <summary>Closes the window; the start takes the user back to the sign-in.</summary>
+    void OturumuKapat()
+    {
+        OturumKapandi = true;
+        Close();
+    }
     #endregion
 
     /// <summary>A notice in the corner for a few seconds; a click closes it earlier.</summary>

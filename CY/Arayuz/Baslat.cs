@@ -105,12 +105,18 @@ static class Kabuk
             if (Gezgin.Pencere is { } ana) ana.Bildirim("hata", mesaj);
             else MessageBox.Show(mesaj, sektor.Marka.Ad, MessageBoxButton.OK, MessageBoxImage.Error);
         };
-        var giris = new GirisPenceresi(sektor);
-        if (giris.ShowDialog() != true || giris.Acilan is null) return 0;
-        var pencere = new AnaPencere(giris.Acilan);
-        uygulama.ShutdownMode = ShutdownMode.OnMainWindowClose;
-        uygulama.MainWindow = pencere;
-        return uygulama.Run(pencere);
+        // Signing out closes the main window and shows the sign-in of the same company again.
+        Uygulama? acik = null;
+        while (true)
+        {
+            var giris = new GirisPenceresi(sektor, acik);
+            if (giris.ShowDialog() != true || giris.Acilan is not { } app) return 0;
+            var pencere = new AnaPencere(app);
+            uygulama.MainWindow = pencere;
+            pencere.ShowDialog();
+            if (!pencere.OturumKapandi) return 0;
+            acik = app;
+        }
     }
 
     /// <summary>Loads the demo into a temporary company and saves each scenario's screen as a PNG.</summary>

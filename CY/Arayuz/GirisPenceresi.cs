@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using System.Windows.Threading;
 using CY.Veri;
 
 namespace CY.Arayuz;
@@ -21,10 +20,11 @@ public sealed class GirisPenceresi : Window
     /// <summary>The company to open, with its user signed in.</summary>
     public Uygulama? Acilan { get; private set; }
 
-    public GirisPenceresi(ArayuzSektoru sektor)
+    /// <summary>acik: the company signed out of, whose sign-in is shown again; else the one in the program's folder.</summary>
+    public GirisPenceresi(ArayuzSektoru sektor, Uygulama? acik = null)
     {
         this.sektor = sektor;
-        firma = Uygulama.Ac(sektor, Yollar.VarsayilanKlasor(sektor.Marka.AsciiAd));
+        firma = acik ?? Uygulama.Ac(sektor, Yollar.VarsayilanKlasor(sektor.Marka.AsciiAd));
         Title = sektor.Marka.Ad;
         Width = 980;
         Height = Math.Min(640, SystemParameters.WorkArea.Height);
@@ -96,7 +96,7 @@ public sealed class GirisPenceresi : Window
         return UiBuilder.Kaydirici(yigin, new Thickness(48, 32, 48, 32));
     }
 
-    static PasswordBox SifreKutusu() => AlanCercevesi.Bicimle(new PasswordBox { Padding = new Thickness(6, 4, 6, 4) });
+    internal static PasswordBox SifreKutusu() => AlanCercevesi.Bicimle(new PasswordBox { Padding = new Thickness(6, 4, 6, 4) });
 
     FrameworkElement GirisFormu()
     {
@@ -166,26 +166,29 @@ public sealed class GirisPenceresi : Window
         DialogResult = true;
     }
 
-    // Filling the demo the first time takes a moment: the notice is drawn before the work starts.
-    void DemoAc()
+    // Filling the demo the first time takes a moment, so it loads off the window's thread: the
+    // window can still be closed, and then nothing opens and the program ends. A second click
+    // waits for the same load.
+    Task<Uygulama>? demo;
+
+    async void DemoAc()
     {
         Uyar("Demo firması hazırlanıyor…", "bilgi");
         Mouse.OverrideCursor = Cursors.Wait;
-        Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() =>
+        try
         {
-            try
-            {
-                if (Acilan is null) Ac(Baslat.DemoAc(sektor, Baslat.DemoKlasoru(sektor)));
-            }
-            catch (Hata h)
-            {
-                Uyar(h.Message);
-            }
-            finally
-            {
-                Mouse.OverrideCursor = null;
-            }
-        }));
+            var app = await (demo ??= Task.Run(() => Baslat.DemoAc(sektor, Baslat.DemoKlasoru(sektor))));
+            if (IsVisible) Ac(app);
+        }
+        catch (Hata h)
+        {
+            demo = null;
+            Uyar(h.Message);
+        }
+        finally
+        {
+            Mouse.OverrideCursor = null;
+        }
     }
     #endregion
 }

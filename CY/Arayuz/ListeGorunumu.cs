@@ -105,7 +105,7 @@ sealed class ListeGorunumu : DockPanel
             CanUserSortColumns = false, CanUserReorderColumns = false, SelectionMode = DataGridSelectionMode.Single,
             SelectionUnit = DataGridSelectionUnit.FullRow, HeadersVisibility = DataGridHeadersVisibility.Column,
             GridLinesVisibility = DataGridGridLinesVisibility.Horizontal, BorderThickness = new Thickness(0),
-            Background = Brushes.Transparent, RowBackground = Brushes.Transparent, MinRowHeight = 36, FontSize = 13,
+            Background = Brushes.Transparent, MinRowHeight = 36, FontSize = 13,
         };
         g.SetResourceReference(DataGrid.HorizontalGridLinesBrushProperty, "LineBrush");
 

@@ -39,9 +39,11 @@ public static class Formatting
     /// <summary>
     /// A number typed by a user or read from CSV/Excel: "299,90", "12.450,75", "1.5", "%20", "₺ 1.200".
     /// With both separators the last is the decimal one; a lone '.' is grouping only when every
-    /// group after it has three digits. Blank or unparsable → null.
+    /// group after it has three digits. Blank or unparsable → null. With ondalik (a number box's
+    /// own decimals) the number is rounded to them, so its invariant text ("1.50", never "1.500")
+    /// reads back the same.
     /// </summary>
-    public static decimal? SayiCoz(string? metin)
+    public static decimal? SayiCoz(string? metin, int? ondalik = null)
     {
         if (string.IsNullOrWhiteSpace(metin)) return null;
         var s = new StringBuilder();
@@ -55,7 +57,8 @@ public static class Formatting
             t = t.Replace(',', '.');
         else if (nokta >= 0 && t.Split('.').Skip(1).All(g => g.Length == 3) && t.Split('.')[0].TrimStart('-').Length is > 0 and <= 3)
             t = t.Replace(".", "");
-        return decimal.TryParse(t, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, Inv, out var d) ? d : null;
+        if (!decimal.TryParse(t, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, Inv, out var d)) return null;
+        return ondalik is { } o ? Math.Round(d, o, MidpointRounding.AwayFromZero) : d;
     }
 
     /// <summary>An amount in Turkish words: 1234.50 → "bin iki yüz otuz dört Türk lirası elli kuruş".</summary>

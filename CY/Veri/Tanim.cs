@@ -124,8 +124,8 @@ public sealed record IslemTanimi(string Baslik, string Sayfa, Dictionary<string,
 /// <summary>A printable document of an entity's record.</summary>
 public sealed record BelgeTanimi(string Anahtar, string Varlik, string Baslik);
 
-/// <summary>A report or page with its menu group.</summary>
-public sealed record SayfaTanimi(string Anahtar, string Baslik, string? Menu = null);
+/// <summary>A report or page with its menu group; with roles, only they (and the administrator) open it.</summary>
+public sealed record SayfaTanimi(string Anahtar, string Baslik, string? Menu = null, List<string>? Roller = null);
 
 /// <summary>A role: the administrator may do all; others read and write the listed entities.</summary>
 public sealed record RolTanimi(string Baslik, bool Yonetici = false, List<string>? Oku = null, List<string>? Yaz = null);

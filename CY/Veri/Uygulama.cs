@@ -30,6 +30,9 @@ public sealed class Kimlik(long id, string adSoyad, string rol, RolTanimi? tanim
         Yonetici || tanim?.Yaz?.Contains(varlik) == true || islem == "oku" && tanim?.Oku?.Contains(varlik) == true;
 
     public bool RolIzinli(IEnumerable<string> roller) => Yonetici || roller.Contains(rol);
+
+    /// <summary>A report or page that names no roles is open to all.</summary>
+    public bool Izin(SayfaTanimi sayfa) => sayfa.Roller is null || RolIzinli(sayfa.Roller);
 }
 
 /// <summary>

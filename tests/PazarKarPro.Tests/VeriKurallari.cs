@@ -454,14 +454,21 @@ public class VeriKurallari
         Assert.False(k.Izin("fatura", "oku"));
         Assert.True(k.RolIzinli(["operasyon", "muhasebe"]));
         Assert.False(k.RolIzinli(["muhasebe"]));
-        // Profit fields follow the role (OrderHelpers.KarGorur).
+        // Profit fields follow the role (OrderHelpers.KarGorur), and so do the reports and pages of cost or profit.
         Assert.Equal("0", app.Bul("urun", u)!.Metin("kar_gorunur"));
+        string[] Acilan() => [.. app.Tanim.Raporlar.Concat(app.Tanim.Sayfalar).Where(app.Kimlik.Izin).Select(s => s.Anahtar).Order()];
+        Assert.Equal(["beklenen-odemeler", "fatura-hazirlik", "siparis-hazirlama", "veri-aktarim"], Acilan());
 
         Assert.Throws<Hata>(() => Magaza(app, "Yetkisiz"));
         Assert.Throws<Hata>(() => app.Sil("magaza", m));
         Assert.Equal(1, app.Say("magaza"));
         app.Kaydet("urun", new Kayit { ["raf"] = "A-1" }, u, secenekler: Sessiz);
         Assert.Equal("A-1", app.Bul("urun", u)!.Metin("raf"));
+
+        app.KullaniciOlustur("Mehmet Muhasebe", "mehmet@firma.com", "Gizli-123", "muhasebe");
+        Assert.True(app.GirisYap("mehmet@firma.com", "Gizli-123"));
+        Assert.True(OrderHelpers.KarGorur(app));
+        Assert.Equal(app.Tanim.Raporlar.Count + app.Tanim.Sayfalar.Count, Acilan().Length);
     }
     #endregion
 
@@ -489,6 +496,15 @@ public class VeriKurallari
         Assert.Equal(-72m, Formatting.SayiCoz("-72"));
         Assert.Null(Formatting.SayiCoz(" "));
         Assert.Null(Formatting.SayiCoz("abc"));
+
+        // A number box keeps its value as invariant text in the page's parameters and reads it
+        // back: at the box's decimals it comes back unchanged, never a thousand times larger.
+        foreach (var (yazilan, deger) in new[] { ("0,125", 0.13m), ("1,500", 1.5m), ("12.450,75", 12450.75m), ("1.200", 1200m) })
+        {
+            var d = Formatting.SayiCoz(yazilan, 2)!.Value;
+            Assert.Equal(deger, d);
+            Assert.Equal(d, Formatting.SayiCoz(d.ToString(System.Globalization.CultureInfo.InvariantCulture), 2));
+        }
     }
 
     [Fact]

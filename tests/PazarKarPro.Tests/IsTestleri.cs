@@ -49,7 +49,7 @@ public class IsTestleri
     }
 
     // Every line at 300, no discount, VAT 20.
-    static long Siparis(Uygulama app, long magaza, string no, string durum, string tarih, Kayit? ek, params (long Urun, int Adet)[] kalemler)
+    internal static long Siparis(Uygulama app, long magaza, string no, string durum, string tarih, Kayit? ek, params (long Urun, int Adet)[] kalemler)
     {
         var k = ek?.Kopya() ?? new Kayit();
         k["siparis_no"] = no;

@@ -28,19 +28,9 @@ public class VeriKurallari
 
     static long Say(Uygulama app, string sql, params object?[] p) => app.Db.DegerTam(sql, p);
 
-    // An order of the store with one line per (product, quantity, unit price), VAT 20.
-    static long Siparis(Uygulama app, long magaza, string durum, Kayit? ek, params (long Urun, int Adet, decimal Fiyat)[] kalemler)
-    {
-        var k = ek?.Kopya() ?? new Kayit();
-        k["siparis_no"] = "S-" + Guid.NewGuid().ToString("N")[..8];
-        k["magaza_id"] = magaza;
-        k.TryAdd("siparis_tarihi", "2025-03-01 10:00:00");
-        k["durum"] = durum;
-        return app.Kaydet("siparis", k, kalemler: kalemler.Select(x => new Kayit
-        {
-            ["urun_id"] = x.Urun, ["adet"] = x.Adet, ["birim_fiyat"] = x.Fiyat, ["kdv_orani"] = 20,
-        }).ToList(), secenekler: Sessiz);
-    }
+    // An order of 2025-03-01, every line at 300 (the job tests' orders).
+    static long Siparis(Uygulama app, long magaza, string durum, Kayit? ek, params (long Urun, int Adet)[] kalemler) =>
+        IsTestleri.Siparis(app, magaza, "S-" + Guid.NewGuid().ToString("N")[..8], durum, "2025-03-01 10:00:00", ek, kalemler);
 
     static decimal D(object? v) => Cevir.Ondalik(v);
     #endregion
@@ -234,8 +224,8 @@ public class VeriKurallari
         var m = app.Kaydet("magaza", new Kayit { ["magaza_adi"] = "A", ["pazaryeri"] = "pttavm", ["varsayilan_kargo"] = "ptt" }, secenekler: Sessiz);
         var u = Urun(app, "U1");
 
-        Assert.Equal("ptt", app.Bul("siparis", Siparis(app, m, "yeni", null, (u, 1, 100)))!.Metin("kargo_firmasi"));
-        Assert.Equal("aras", app.Bul("siparis", Siparis(app, m, "yeni", new Kayit { ["kargo_firmasi"] = "aras" }, (u, 1, 100)))!.Metin("kargo_firmasi"));
+        Assert.Equal("ptt", app.Bul("siparis", Siparis(app, m, "yeni", null, (u, 1)))!.Metin("kargo_firmasi"));
+        Assert.Equal("aras", app.Bul("siparis", Siparis(app, m, "yeni", new Kayit { ["kargo_firmasi"] = "aras" }, (u, 1)))!.Metin("kargo_firmasi"));
     }
 
     [Fact]
@@ -245,8 +235,8 @@ public class VeriKurallari
         var app = f.App;
         var m = Magaza(app, "A");
         var u = Urun(app, "U1");
-        var s1 = Siparis(app, m, "yeni", null, (u, 1, 100));
-        var s2 = Siparis(app, m, "yeni", null, (u, 1, 300));
+        var s1 = Siparis(app, m, "yeni", null, (u, 1));
+        var s2 = Siparis(app, m, "yeni", null, (u, 3));
         var r = app.Kaydet("reklam", new Kayit { ["tarih"] = "2025-03-01", ["magaza_id"] = m, ["kampanya_adi"] = "K", ["harcama"] = 100 }, secenekler: Sessiz);
         Assert.Equal((25m, 75m), (D(app.Bul("siparis", s1)!["toplam_reklam"]), D(app.Bul("siparis", s2)!["toplam_reklam"])));
 
@@ -273,7 +263,7 @@ public class VeriKurallari
         Assert.Equal(116m, Maliyet());
 
         // Five sold since: the stock of today no longer tells what the receipt was averaged with.
-        Siparis(app, Magaza(app, "A"), "kargoya_verildi", null, (u, 5, 300));
+        Siparis(app, Magaza(app, "A"), "kargoya_verildi", null, (u, 5));
         app.Kaydet("alis", new Kayit { ["durum"] = "iptal" }, a, secenekler: Sessiz);
         Assert.Equal(100m, Maliyet());
         Assert.Equal(5, app.Bul("urun", u)!.Tam("fiziksel_stok"));
@@ -285,7 +275,7 @@ public class VeriKurallari
         using var f = new Firma();
         var app = f.App;
         var u = Urun(app, "U1");
-        var s = Siparis(app, Magaza(app, "A"), "teslim_edildi", null, (u, 1, 100), (u, 1, 100));
+        var s = Siparis(app, Magaza(app, "A"), "teslim_edildi", null, (u, 1), (u, 1));
         Kayit Iade(int adet) => new()
         {
             ["siparis_id"] = s, ["urun_id"] = u, ["adet"] = adet, ["neden"] = "kusurlu", ["talep_tarihi"] = "2025-03-05",

@@ -323,12 +323,14 @@ public static class PkAktarim
     public static string DurumEslestir(string s)
     {
         // The checks run in priority order on the normalised text. Cancellation and return win
-        // over delivery and shipping words appearing in the same status. Blank or unrecognised
-        // statuses become "yeni".
+        // over delivery and shipping words appearing in the same status. A parcel that could not be
+        // delivered is still with the carrier. Blank or unrecognised statuses become "yeni".
         string k = Anahtar(s);
         if (k.Length == 0) return "yeni";
         if (k.Contains("iptal") || k.Contains("cancel") || k.Contains("unsupplied")) return "iptal";
         if (k.Contains("iade") || k.Contains("return")) return "iade";
+        if (k.Contains("teslimedileme") || k.Contains("deliver") && (k.Contains("undeliver") || k.Contains("not") || k.Contains("fail")))
+            return "kargoya_verildi";
         if (k.Contains("teslimedil") || k.Contains("deliver")) return "teslim_edildi";
         if (k.Contains("kargo") || k.Contains("ship") || k.Contains("yolda") || k.Contains("dagitim"))
             return "kargoya_verildi";
@@ -453,10 +455,10 @@ public static class PkAktarim
                     if (mevcutKayit != null)
                     {
                         var yama = new Kayit();
-                        // Status is changed only when the file actually has a status column.
+                        // Status is changed only when the file actually gives a status for it.
                         // Otherwise DurumEslestir's "yeni" default would overwrite a real status.
                         if (mevcutKayit.Metin("durum") != durum
-                            && esle.ContainsKey("durum"))
+                            && mevcut != null)
                             yama["durum"] = durum;
                         foreach (var (alan, deger) in ek)
                             if (!Cevir.AyniMi(mevcutKayit[alan], deger)) yama[alan] = deger;

@@ -82,7 +82,7 @@ public static class PkBelgeler
         var resmi = kayit.Metin("tur") == "e_fatura" ? "e-Fatura" : "e-Arşiv Fatura";
         // The identifier is labelled VKN for e-Fatura and TCKN otherwise, matching the chosen
         // document type.
-        var alici = new List<string> { "**" + kayit.Metin("alici_unvan") + "**",
+        var alici = new List<string> { "**" + NeutralizeAsterisks(kayit.Metin("alici_unvan")) + "**",
             (kayit.Metin("tur") == "e_fatura" ? "VKN: " : "TCKN: ") + OrderHelpers.AliciNo(kayit.MetinVeyaNull("tckn_vkn")) +
                 (kayit.Bos("vergi_dairesi") ? "" : " · " + kayit.Metin("vergi_dairesi") + " V.D."),
             kayit.Metin("adres"), kayit.Bos("eposta") ? null : kayit.Metin("eposta") };
@@ -153,9 +153,9 @@ public static class PkBelgeler
         // Either part may be missing, and the Trim removes the leading separator when only the tax
         // office is present.
         var vd = ((te?.Bos("vkn") == false ? "VKN: " + te.Metin("vkn") : "") +
-                 (te?.Bos("vergi_dairesi") == false ? " · " + te.Metin("vergi_dairesi") + " V.D." : "")).Trim();
+                 (te?.Bos("vergi_dairesi") == false ? " · " + te.Metin("vergi_dairesi") + " V.D." : "")).Trim(' ', '·');
         b.Kutular(
-            new KutuIcerigi("Tedarikçi", Satirlar("**" + (te?.Metin("unvan") ?? "") + "**",
+            new KutuIcerigi("Tedarikçi", Satirlar("**" + NeutralizeAsterisks(te?.Metin("unvan")) + "**",
                 vd.Length > 0 ? vd : null, ((te?.Metin("yetkili") ?? "") + " " + Formatting.TelefonBicim(te?.Metin("telefon"))).Trim(),
                 te?.Metin("adres"))),
             new KutuIcerigi("Sipariş", "No: **" + kayit.Metin("alis_no") + "**",

@@ -179,14 +179,15 @@ public class IsTestleri
         Assert.Equal("kargoya_verildi", s2.Metin("durum"));
         Assert.Equal(2, app.Kalemler("siparis", s2.Id).Count);
 
-        // The xlsx report: the first order now delivered (an update), one new order.
+        // The xlsx report: the first order now delivered (an update), the second with a blank status
+        // (kept), one new order.
         var xlsx = Path.Combine(app.Yollar.Klasor, "siparis.xlsx");
         using (var kitap = new XLWorkbook())
         {
             var sayfa = kitap.Worksheets.Add("Siparisler");
             string[] basliklar = ["Sipariş Numarası", "Paket No", "Sipariş Statüsü", "Barkod", "Adet", "Birim Fiyatı", "Alıcı"];
             for (int j = 0; j < basliklar.Length; j++) sayfa.Cell(1, j + 1).Value = basliklar[j];
-            object[][] veri = [["1001", "P1", "Teslim Edildi", 8690000000011d, 2d, 300d, "Ayse Yilmaz"], ["1004", "P4", "Yeni", 8690000000011d, 1d, 299.9d, "Ali Veli"]];
+            object[][] veri = [["1001", "P1", "Teslim Edildi", 8690000000011d, 2d, 300d, "Ayse Yilmaz"], ["1002", "P2", "", 8690000000011d, 1d, 300d, "Can Demir"], ["1004", "P4", "Yeni", 8690000000011d, 1d, 299.9d, "Ali Veli"]];
             for (int i = 0; i < veri.Length; i++)
                 for (int j = 0; j < veri[i].Length; j++)
                     if (veri[i][j] is double d) sayfa.Cell(i + 2, j + 1).Value = d;
@@ -196,8 +197,11 @@ public class IsTestleri
         (baslik, satirlar) = PkAktarim.DosyaTablosu(xlsx);
         r = PkAktarim.SiparisIceAktar(app, m, baslik, satirlar);
 
-        Assert.Equal((1, 1, 0, 0), (r.Yeni, r.Guncel, r.Ayni, r.Atlanan));
+        Assert.Equal((1, 1, 1, 0), (r.Yeni, r.Guncel, r.Ayni, r.Atlanan));
         Assert.Equal("teslim_edildi", app.Bul("siparis", s1.Id)!.Metin("durum"));
+        Assert.Equal("kargoya_verildi", app.Bul("siparis", s2.Id)!.Metin("durum"));
+        // A parcel that could not be delivered is still with the carrier.
+        Assert.Equal(("kargoya_verildi", "kargoya_verildi"), (PkAktarim.DurumEslestir("Teslim Edilemedi"), PkAktarim.DurumEslestir("Undelivered")));
         var s4 = app.Listele("siparis", new Kosul { ["siparis_no"] = "1004" }).Single();
         Assert.Equal(299.9m, D(app.Kalemler("siparis", s4.Id).Single()["birim_fiyat"]));
         // Product A: 10 opened, 2 + 1 shipped, 1 reserved by the new open order.
